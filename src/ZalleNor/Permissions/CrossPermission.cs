@@ -1,0 +1,11 @@
+namespace ZalleNor.Permissions
+{
+    /// <summary>
+    /// Kinds of permission the app can request.
+    /// </summary>
+    public enum CrossPermission
+    {
+        Recording,
+        Location
+    }
+}

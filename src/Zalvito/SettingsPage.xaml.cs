@@ -1,0 +1,241 @@
+using Xamarin.Forms;
+using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using Xamarin.Forms.Xaml;
+using Zalvito.Data;
+using Acr.UserDialogs;
+
+namespace Zalvito
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class SettingsPage : ContentPage
+    {
+        public string Settings { get => AppResources.Settings; }
+        public string SmartPlayPause { get => AppResources.SmartPlayPause; }
+        public string SmartPlayPauseTip { get => AppResources.SmartPlayPauseTip; }
+        public string TransparencyMode { get => AppResources.TransparencyMode; }
+        public string TransparencyModeTip { get => AppResources.TransparencyModeTip; }
+        public string AirplaneMode { get => AppResources.AirplaneMode; }
+        public string AirplaneModeTip { get => AppResources.AirplaneModeTip; }
+        public string SysSetting { get => AppResources.SysSetting; }
+
+        public string DeviceModel { get => AppResources.DeviceModel; }
+        public string DeviceReset { get => AppResources.DeviceReset; }
+        public string DeviceResetTip { get => AppResources.DeviceResetTip; }
+
+        public string SwitchLanguage { get => AppResources.SwitchLanguage; }
+        public string SwitchLanguageTip { get => AppResources.SwitchLanguageTip; }
+        public string Language { get => AppResources.Language; }
+
+        public SettingsPage()
+        {
+            InitializeComponent();
+
+            // The XAML bindings such as {Binding Settings} resolve against the AppResources
+            // getters on this page.
+            BindingContext = this;
+
+            InitLanguage();
+
+            // LoadSettings is async void, so the constructor returns before the device read
+            // finishes. All six switch images start hidden in the XAML and appear only when
+            // UpdateSettings runs.
+            LoadSettings();
+        }
+
+        void InitLanguage() {
+            // An AppLanguage of 2 shows the Chinese labels and any other value shows the Japanese
+            // ones. These two labels are set in code instead of being bound to AppResources.
+            if (AppResources.AppLanguage == 2)
+            {
+                this.selectLabel.Text = "切换语言";
+                this.languageLabel.Text = "中文";
+            }
+            else
+            {
+                this.selectLabel.Text = "言語選択";
+                this.languageLabel.Text = "日本語";
+            }
+        }
+
+        async void LoadSettings()
+        {
+            await App.deviceController.ReadSettings();
+            UpdateSettings();
+        }
+
+        void UpdateSettings()
+        {
+            // Each feature keeps exactly one of its on/off images visible. UpdateSettings and
+            // OnClickSwitch must keep each pair opposite.
+            SettingsData d = App.device.Settings;
+
+            SmartSwitchOn.IsVisible = d.lightSensor;
+            SmartSwitchOff.IsVisible = !d.lightSensor;
+
+            QuickCommunicationOn.IsVisible = d.touch;
+            QuickCommunicationOff.IsVisible = !d.touch;
+
+            FlightModeOn.IsVisible = d.alwaysOn;
+            FlightModeOff.IsVisible = !d.alwaysOn;
+        }
+
+        void OnClickBack(object sender, System.EventArgs e)
+        {
+            Navigation.PopModalAsync();
+        }
+
+        void OnClickModel(object sender, System.EventArgs e)
+        {
+            // While a device is connected, tapping the model row does nothing. Otherwise this
+            // modal is popped and ConnectPage is pushed in its place.
+            if (App.bluetooth.IsDeviceConnected()) return;
+            Navigation.PopModalAsync();
+            Navigation.PushModalAsync(new ConnectPage());
+        }
+
+        /// <summary>
+        /// The sender tells which of the six images was tapped. Only the visible image of a pair
+        /// can be tapped, so each tap flips that feature. If the sender matches none of them, no
+        /// field changes but the write still runs.
+        /// </summary>
+        void OnClickSwitch(object sender, System.EventArgs e)
+        {
+            var image = sender as Image;
+
+            SettingsData d = App.device.Settings;
+            if (image == SmartSwitchOff)
+            {
+                d.lightSensor = true;
+                SmartSwitchOn.IsVisible = true;
+                SmartSwitchOff.IsVisible = false;
+            }
+            else if (image == SmartSwitchOn)
+            {
+                d.lightSensor = false;
+                SmartSwitchOn.IsVisible = false;
+                SmartSwitchOff.IsVisible = true;
+            }
+            else if (image == QuickCommunicationOn)
+            {
+                d.touch = false;
+                QuickCommunicationOn.IsVisible = false;
+                QuickCommunicationOff.IsVisible = true;
+            }
+            else if (image == QuickCommunicationOff)
+            {
+                d.touch = true;
+                QuickCommunicationOff.IsVisible = false;
+                QuickCommunicationOn.IsVisible = true;
+            }
+            else if (image == FlightModeOff)
+            {
+                d.alwaysOn = true;
+                FlightModeOn.IsVisible = true;
+                FlightModeOff.IsVisible = false;
+            }
+            else if (image == FlightModeOn)
+            {
+                d.alwaysOn = false;
+                FlightModeOn.IsVisible = false;
+                FlightModeOff.IsVisible = true;
+            }
+
+            // The edited settings go back onto App.device before the write is requested.
+            App.device.Settings = d;
+            // The write is not awaited. The switch already shows its new state whatever the
+            // result.
+            App.deviceController.WriteSettings();
+        }
+
+        void OnClickFactoryReset(object sender, System.EventArgs e)
+        {
+            var config = new ConfirmConfig();
+            config.UseYesNo()
+                  .SetMessage(AppResources.IsResetTip)
+                  .SetOkText(AppResources.ResetConfirm)
+                  .SetCancelText(AppResources.ResetCancel)
+                  .SetAction(ResetHandleAction);
+            UserDialogs.Instance.Confirm(config);
+        }
+
+        /// <summary>
+        /// b is true only when the user picks the OK choice. isReset is set only while connected,
+        /// but FactoryReset is called either way.
+        /// </summary>
+        void ResetHandleAction(bool b){
+            if (b)
+            {
+                if (App.bluetooth.IsDeviceConnected())
+                {
+                    App.isReset = true;
+                }
+                App.deviceController.FactoryReset();
+            }
+        }
+
+        void OnClickSwitchLanguage(object sender, System.EventArgs e)
+        {
+            // A nonzero AppLanguage becomes 0 and 0 becomes 1.
+            int language_code = 0;
+            if (AppResources.AppLanguage != 0) {
+                language_code = 0;
+            } else {
+                language_code = 1;
+            }
+            AppResources.AppLanguage = language_code;
+
+            // The message lets subscribers to LanguageChanged refresh their own text.
+            MessagingCenter.Send<SettingsPage>(this, LanguageChanged);
+            this.selectLabel.Text = "言語選択";
+            this.languageLabel.Text = "日本語";
+            this.OnPropertyChanged("Settings");
+            this.OnPropertyChanged("SmartPlayPause");
+            this.OnPropertyChanged("SmartPlayPauseTip");
+            this.OnPropertyChanged("TransparencyMode");
+            this.OnPropertyChanged("TransparencyModeTip");
+            this.OnPropertyChanged("AirplaneMode");
+            this.OnPropertyChanged("AirplaneModeTip");
+            this.OnPropertyChanged("SysSetting");
+            this.OnPropertyChanged("DeviceModel");
+            this.OnPropertyChanged("SwitchLanguage");
+            this.OnPropertyChanged("SwitchLanguageTip");
+            this.OnPropertyChanged("Language");
+            this.OnPropertyChanged("DeviceReset");
+            this.OnPropertyChanged("DeviceResetTip");
+        }
+
+        void OnClickSwitchLanguageJa(object sender, System.EventArgs e)
+        {
+            // This toggles between 2 and 1. Any other current value, such as 0, becomes 2.
+            AppResources.AppLanguage = AppResources.AppLanguage == 2 ? 1 : 2;
+            if (AppResources.AppLanguage == 2)
+            {
+                this.selectLabel.Text = "切换语言";
+                this.languageLabel.Text = "中文";
+            }
+            else if (AppResources.AppLanguage == 1) {
+                this.selectLabel.Text = "言語選択";
+                this.languageLabel.Text = "日本語";
+            }
+            // The message lets subscribers to LanguageChanged refresh their own text.
+            MessagingCenter.Send<SettingsPage>(this, LanguageChanged);
+            // The getters read AppResources on every access, so raising PropertyChanged makes each
+            // bound label fetch the text in the new language. A new bound property must also be
+            // listed here.
+            this.OnPropertyChanged("Settings");
+            this.OnPropertyChanged("SmartPlayPause");
+            this.OnPropertyChanged("SmartPlayPauseTip");
+            this.OnPropertyChanged("TransparencyMode");
+            this.OnPropertyChanged("TransparencyModeTip");
+            this.OnPropertyChanged("AirplaneMode");
+            this.OnPropertyChanged("AirplaneModeTip");
+            this.OnPropertyChanged("SysSetting");
+            this.OnPropertyChanged("DeviceModel");
+            this.OnPropertyChanged("SwitchLanguage");
+            this.OnPropertyChanged("SwitchLanguageTip");
+            this.OnPropertyChanged("Language");
+            this.OnPropertyChanged("DeviceReset");
+            this.OnPropertyChanged("DeviceResetTip");
+        }
+    }
+}
