@@ -9,6 +9,8 @@ namespace Zalvito
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SettingsPage : ContentPage
     {
+        public static string LanguageChanged = "LanguageChanged";
+
         public string Settings { get => AppResources.Settings; }
         public string SmartPlayPause { get => AppResources.SmartPlayPause; }
         public string SmartPlayPauseTip { get => AppResources.SmartPlayPauseTip; }

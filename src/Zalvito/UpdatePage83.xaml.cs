@@ -172,7 +172,7 @@ namespace Zalvito
             int commandId = GetIntFromByteArray(data, Gaia.OFFS_COMMAND_ID);
             // The acknowledgement bit is cleared so an ack and its command match the same case
             // below.
-            int command = commandId & (~Gaia.ACKNOWLEDGEMENT);
+            int command = commandId & (~Gaia.ACK_MASK);
 
             if (length > 0)
             {
@@ -237,7 +237,7 @@ namespace Zalvito
                     break;
 
                 default:
-                    if ((command & Gaia.ACKNOWLEDGEMENT) != 0)
+                    if ((command & Gaia.ACK_MASK) != 0)
                     {
                         System.Console.WriteLine("ACK - command: " + command);
                     }
@@ -361,7 +361,7 @@ namespace Zalvito
                     setResumePoint(ResumePoints.COMMIT);
                     break;
 
-                case OpCodes.UPDATE_CFM:
+                case OpCodes.UPDATE_COMPLETE_IND:
                     UpdateComplete();
                     System.Console.WriteLine("The update is complete.");
                     break;
@@ -565,11 +565,11 @@ namespace Zalvito
 
             if (process)
             {
-                data[0] = OpCodes.UPDATE_TRANSFER_COMPLETE_RES_CONTINUE;
+                data[0] = OpCodes.UPDATE_TRANSFER_COMPLETE_CONTINUE;
             } 
             else
             {
-                data[0] = OpCodes.UPDATE_TRANSFER_COMPLETE_RES_CANCEL;
+                data[0] = OpCodes.UPDATE_TRANSFER_COMPLETE_ABORT;
             }
             VMUPacket pk = new VMUPacket(OpCodes.UPDATE_TRANSFER_COMPLETE_RES, 1, data);
 
@@ -601,11 +601,11 @@ namespace Zalvito
 
             if (process)
             {
-                data[0] = OpCodes.UPDATE_COMMIT_CFM_CONTINUE;
+                data[0] = OpCodes.UPDATE_COMMIT_CONTINUE;
             }
             else
             {
-                data[0] = OpCodes.UPDATE_COMMIT_CFM_CANCEL;
+                data[0] = OpCodes.UPDATE_COMMIT_ABORT;
             }
             VMUPacket pk = new VMUPacket(OpCodes.UPDATE_COMMIT_CFM, 1, data);
 

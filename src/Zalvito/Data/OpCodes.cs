@@ -69,7 +69,7 @@ namespace Zalvito.Data
         public const int UPDATE_COMPLETE_IND = 18;
 
 
-        public static readonly int UPDATE_SYNC_REQ = 19;
+        public const int UPDATE_SYNC_REQ = 19;
         public static readonly int UPDATE_SYNC_REQ_LENGTH = 4;
 
 
@@ -113,5 +113,11 @@ namespace Zalvito.Data
 
         public const int UPDATE_ERROR_WARN_RES = 31;
         public static readonly int UPDATE_ERROR_WARN_RES_LENGTH = 2;
+
+        /// <summary>
+        /// Error codes carried in UPDATE_ERROR_WARN_IND.
+        /// </summary>
+        public const int UPDATE_ERROR_BATTERY_LOW = 0x21;
+        public const int UPDATE_ERROR_VERIFY_FAILED = 0x22;
     }
 }

@@ -4,6 +4,8 @@ using Android.Media;
 using Android.Runtime;
 using Xamarin.Forms;
 
+[assembly: Dependency(typeof(Zalvito.Droid.AudioPlayerService))]
+
 namespace Zalvito.Droid
 {
     public class AudioPlayerService : IAudioPlayerService

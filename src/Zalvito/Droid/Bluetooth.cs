@@ -15,6 +15,8 @@ using Xamarin.Forms;
 using static Net.Galvonix.CSL.CSLUtility;
 using static Net.Galvonix.Utility.LogUtility;
 
+[assembly: Dependency(typeof(Zalvito.Droid.Bluetooth))]
+
 namespace Zalvito.Droid
 {
     /// <summary>

@@ -10,6 +10,8 @@ using Net.Galvonix.UI;
 using Xamarin.Forms;
 using Application = Android.App.Application;
 
+[assembly: Dependency(typeof(Zalvito.Droid.DeviceOrientation))]
+
 namespace Zalvito.Droid
 {
     /// <summary>

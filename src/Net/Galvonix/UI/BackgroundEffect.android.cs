@@ -4,6 +4,9 @@ using System;
 using System.Linq;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ResolutionGroupName("ZalleNor")]
+[assembly: Xamarin.Forms.ExportEffect(typeof(Net.Galvonix.UI.BackgroundEffectNative), "BackgroundEffect")]
+
 namespace Net.Galvonix.UI
 {
     public class BackgroundEffectNative : PlatformEffect

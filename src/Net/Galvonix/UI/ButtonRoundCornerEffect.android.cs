@@ -4,6 +4,8 @@ using Net.Galvonix.UI;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportEffect(typeof(Net.Galvonix.UI.ButtonRoundCornerEffect), "ButtonRoundCornerEffect")]
+
 namespace Net.Galvonix.UI
 {
     /// <summary>
@@ -15,6 +17,14 @@ namespace Net.Galvonix.UI
         Android.Widget.TextView control;
         Android.Graphics.Color color;
         float radius;
+        protected override void OnAttached()
+        {
+            control = Control as Android.Widget.TextView;
+            UpdateRadius();
+            UpdateColor();
+            UpdateControl();
+        }
+
         protected override void OnDetached()
         {
         }

@@ -1,0 +1,192 @@
+// Stand-in for the page hosting of Xamarin.Forms' Android platform: it shows the top page (sending
+// Appearing and Disappearing as pages come and go), lays it out at the screen size, gives each
+// element a native view with its effects attached, handles the back key and shows DisplayAlert.
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Android.Views;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Page = Xamarin.Forms.Page;
+using View = Android.Views.View;
+using AlertArguments = Xamarin.Forms.Internals.AlertArguments;
+
+namespace StandIn
+{
+    public static class Renderer
+    {
+        static Application app;
+        static Page shown;
+        static bool layoutPosted;
+        static readonly HashSet<Page> realized = new HashSet<Page>();
+        static readonly ConditionalWeakTable<VisualElement, View> views = new ConditionalWeakTable<VisualElement, View>();
+
+        /// <summary>The native view the renderer gave an element, or null.</summary>
+        public static View NativeView(VisualElement element)
+        {
+            return views.TryGetValue(element, out View view) ? view : null;
+        }
+
+        /// <summary>The page on screen: the top modal page, else the main page.</summary>
+        public static Page TopPage
+        {
+            get
+            {
+                if (app == null)
+                    return null;
+                var modals = app.NavigationProxy.ModalStack;
+                return modals.Count > 0 ? modals[modals.Count - 1] : app.MainPage;
+            }
+        }
+
+        /// <summary>Lays the shown page out at the screen size again (landscape swaps the sides).</summary>
+        public static void Layout()
+        {
+            if (app != null)
+                Host.Run(DoLayout);
+        }
+
+        /// <summary>LoadApplication: follows the application's pages from now on.</summary>
+        internal static void Start(Application application)
+        {
+            app = application;
+            app.ModalPushed += (s, e) => Update();
+            app.ModalPopped += (s, e) => Update();
+            app.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(Application.MainPage))
+                    Update();
+            };
+            MessagingCenter.Subscribe<Page, AlertArguments>(app, Page.AlertSignalName, (page, args) => ShowAlert(args));
+            Update();
+        }
+
+        /// <summary>The back key: the top page may handle it; else the top modal page is popped.</summary>
+        internal static bool BackPressed()
+        {
+            Page top = TopPage;
+            if (top == null)
+                return false;
+            if (top.SendBackButtonPressed())
+                return true;
+            if (app.NavigationProxy.ModalStack.Count == 0)
+                return false;
+            top.Navigation.PopModalAsync();
+            return true;
+        }
+
+        static void Update()
+        {
+            Page top = TopPage;
+            // Pages that left the stack lose their native views, which detaches their effects.
+            foreach (Page page in realized.ToList())
+                if (page != app.MainPage && !app.NavigationProxy.ModalStack.Contains(page))
+                    Release(page);
+            if (top == shown)
+                return;
+            Page old = shown;
+            shown = top;
+            old?.SendDisappearing();
+            if (top == null)
+                return;
+            if (realized.Add(top))
+            {
+                top.DescendantAdded += OnDescendantAdded;
+                Realize(top);
+                foreach (Element element in top.Descendants())
+                    Realize(element);
+            }
+            DoLayout();
+            top.SendAppearing();
+        }
+
+        static void OnDescendantAdded(object sender, ElementEventArgs e)
+        {
+            Realize(e.Element);
+            if (layoutPosted)
+                return;
+            layoutPosted = true;
+            Host.Post(() =>
+            {
+                layoutPosted = false;
+                DoLayout();
+            });
+        }
+
+        /// <summary>Gives the element a native view (a Button gets a Button) and attaches its effects to it.</summary>
+        static void Realize(Element element)
+        {
+            if (!(element is VisualElement visual) || views.TryGetValue(visual, out _))
+                return;
+            var context = Forms.Context;
+            View view = visual is Button ? new Android.Widget.Button(context)
+                : visual is Label ? new Android.Widget.TextView(context)
+                : visual is Layout ? new ViewGroup(context)
+                : new View(context);
+            view.Element = visual;
+            views.Add(visual, view);
+            visual.IsPlatformEnabled = true;
+            visual.EffectControlProvider = new EffectProvider(view, new ViewGroup(context));
+        }
+
+        static void Release(Page page)
+        {
+            realized.Remove(page);
+            page.DescendantAdded -= OnDescendantAdded;
+            foreach (VisualElement visual in new Element[] { page }.Concat(page.Descendants()).OfType<VisualElement>())
+            {
+                visual.EffectControlProvider = null;
+                views.Remove(visual);
+            }
+        }
+
+        static void DoLayout()
+        {
+            Page top = shown;
+            if (top == null)
+                return;
+            double width = Host.WidthPixels / Host.Density;
+            double height = Host.HeightPixels / Host.Density;
+            if (Host.Landscape)
+                (width, height) = (height, width);
+            top.Layout(new Rectangle(0, 0, width, height));
+            top.ForceLayout();
+            foreach (Layout layout in top.Descendants().OfType<Layout>())
+                layout.ForceLayout();
+        }
+
+        /// <summary>Page.DisplayAlert: a dialog with Accept then Cancel; Accept answers true.</summary>
+        static void ShowAlert(AlertArguments args)
+        {
+            Host.ShowDialog(new Dialog
+            {
+                Title = args.Title,
+                Message = args.Message,
+                Choices = new[] { args.Accept, args.Cancel }.Where(c => c != null).ToArray(),
+                OnAnswer = i => args.SetResult(args.Accept != null && i == 0),
+            });
+        }
+
+        /// <summary>Attaches platform effects with the element's native view as Control.</summary>
+        class EffectProvider : IEffectControlProvider
+        {
+            readonly View control;
+            readonly ViewGroup container;
+
+            public EffectProvider(View control, ViewGroup container)
+            {
+                this.control = control;
+                this.container = container;
+            }
+
+            public void RegisterEffect(Effect effect)
+            {
+                if (effect is PlatformEffect platformEffect)
+                {
+                    platformEffect.SetContainer(container);
+                    platformEffect.SetControl(control);
+                }
+            }
+        }
+    }
+}
