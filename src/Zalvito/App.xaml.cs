@@ -2,6 +2,7 @@ using Zalvito.Bluetooth;
 using Zalvito.Data;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
@@ -62,8 +63,8 @@ namespace Zalvito
             device.CurAncMode = Data.AncMode.VeryQuiet;
 
             // Both saved strings are comma-separated with one entry per freqList frequency. More
-            // than five entries, or fewer gains than params, throws. Parsing uses the current
-            // culture.
+            // than five entries, or fewer gains than params, throws. Both are written and parsed
+            // in the invariant culture, as the node keys are.
             bool flag = Preferences.ContainsKey(TestResultParamsStr);
             if (flag)
             {
@@ -76,8 +77,8 @@ namespace Zalvito
                 string[] array2 = text2.Split(',', StringSplitOptions.None);
                 for (int i = 0; i < array.Length; i++)
                 {
-                    float volume = float.Parse(array[i]);
-                    float item = float.Parse(array2[i]);
+                    float volume = float.Parse(array[i], CultureInfo.InvariantCulture);
+                    float item = float.Parse(array2[i], CultureInfo.InvariantCulture);
                     // Node ids start at 1, and frequencies are truncated to int, so 31.5 becomes
                     // 31.
                     testNodes.Add(new Node(i + 1, (int)App.freqList[i], volume, 0.8f));

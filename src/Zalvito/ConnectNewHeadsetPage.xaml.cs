@@ -57,10 +57,12 @@ namespace Zalvito
 
         private int count = -1;
 
-        private void OnClickNext(Object sender, EventArgs e)
+        private async void OnClickNext(Object sender, EventArgs e)
         {
+            // ConnectPage attaches its Bluetooth handlers when it shows again, so it is popped to
+            // first.
+            await Navigation.PopModalAsync();
             MessagingCenter.Send(this, StartConnectPairedDevice);
-            Navigation.PopModalAsync();
         }
     }
 }

@@ -191,6 +191,7 @@ namespace Zalvito
 		private int whichEar; // 0: left  1: right 
 
 		private bool isContinue = true;
+		private bool isShowingInfo;
 
 		private IAudioPlayerService service;
 
@@ -212,6 +213,7 @@ namespace Zalvito
 		protected override void OnAppearing()
 		{
 			base.OnAppearing();
+			isShowingInfo = false;
 
 			Zalvito.Droid.MediaPlayerUtils.SetAudioIsFocus(true);
 
@@ -232,6 +234,7 @@ namespace Zalvito
 
 		void OnClickInfo(object sender, EventArgs e)
 		{
+			isShowingInfo = true;
 			Navigation.PushModalAsync(new CurveTestInfoPage());
 		}
 
@@ -410,6 +413,13 @@ namespace Zalvito
 
 			//注销MessagingCenter
 			MessagingCenter.Unsubscribe<App> (this, App.OnResumeStr);
+
+			// The Info page only covers this page, so a running test goes on behind it.
+			if (isShowingInfo)
+			{
+				base.OnDisappearing ();
+				return;
+			}
 
 			// This stops the tone timer on its next tick. The service is stopped and cleared so
 			// that no further playback starts.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Net.Galvonix.UI;
 using SkiaSharp;
@@ -215,11 +216,11 @@ namespace Zalvito
                 {
                     // The first value starts the string and the rest are added after a comma, so
                     // five gains give "g1,g2,g3,g4,g5" with no comma at either end.
-                    str = App.testNodes[i].gain.ToString() ?? "";
+                    str = App.testNodes[i].gain.ToString(CultureInfo.InvariantCulture) ?? "";
                 }
                 else
                 {
-                    str += ("," + App.testNodes[i].gain.ToString());
+                    str += ("," + App.testNodes[i].gain.ToString(CultureInfo.InvariantCulture));
                 }
             }
             Preferences.Set(App.TestResultParamsStr, str);
@@ -235,11 +236,11 @@ namespace Zalvito
             {
                 if (i == 0)
                 {
-                    str = App.gainList[i].ToString() ?? "";
+                    str = App.gainList[i].ToString(CultureInfo.InvariantCulture) ?? "";
                 }
                 else
                 {
-                    str += ("," + App.gainList[i].ToString());
+                    str += ("," + App.gainList[i].ToString(CultureInfo.InvariantCulture));
                 }
                 App.device.CurEqMode.listNodes.Add(new Node(i + 1, (int)App.freqList[i], App.gainList[i], CustomPage.DefaultQ));
             }

@@ -576,8 +576,10 @@ namespace Zalvito
             {
                 float zoomRate = (float)e.NewValue;
                 customBalls[curFocusBallIndex].q = minQ + (maxQ - minQ) * zoomRate;
-                // Shows the device-scale q, using the same two-part mapping as TouchMove.
-                QValue = "Q:" + string.Format("{0:0.00}", zoomRate >= 0.5 ? (1 + 7 * (zoomRate - 0.5) / 0.5) : (0.25 + 0.75 * zoomRate / 0.5));
+                // The device-scale q, using the same two-part mapping as TouchMove.
+                double valueQ = zoomRate >= 0.5 ? (1 + 7 * (zoomRate - 0.5) / 0.5) : (0.25 + 0.75 * zoomRate / 0.5);
+                listNodes[curFocusBallIndex].q = (float)valueQ;
+                QValue = "Q:" + string.Format("{0:0.00}", valueQ);
 
                 canvasView.InvalidateSurface();
                 // Every slider change is written straight to the device.

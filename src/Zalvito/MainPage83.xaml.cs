@@ -276,13 +276,13 @@ namespace Zalvito
                  OnPropertyChanged("SelectLanguageStr");
              });
 
-            // Status data can arrive off the UI thread. LoadSettings ends in UpdateSettings, which
-            // sets bound properties and image visibility, so it is marshalled to the main thread.
+            // Status data can arrive off the UI thread. UpdateSettings sets bound properties and
+            // image visibility from the reply just parsed, so it is marshalled to the main thread.
             MessagingCenter.Subscribe<App>(this, "ReceivedStatusDataComplete", (sender) =>
             {
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    LoadSettings();
+                    UpdateSettings();
                 });
             });
         }
@@ -476,20 +476,20 @@ namespace Zalvito
         /// </summary>
         void ShowModeAncUI()
         {
-            OnPropertyChanged("AncModeTitle");
             modeAncSelectedBg.IsVisible = true;
             modeAncUnselectedBg.IsVisible = false;
             modeBusSelectedBg.IsVisible = false;
             modeBusUnselectedBg.IsVisible = true;
+            OnPropertyChanged("AncModeTitle");
         }
 
         void ShowModeBusUI()
         {
-            OnPropertyChanged("AncModeTitle");
             modeBusSelectedBg.IsVisible = true;
             modeBusUnselectedBg.IsVisible = false;
             modeAncSelectedBg.IsVisible = false;
             modeAncUnselectedBg.IsVisible = true;
+            OnPropertyChanged("AncModeTitle");
         }
 
         void OnClickUpdate(object sender, EventArgs e)
@@ -505,16 +505,19 @@ namespace Zalvito
         }
 
         /// <summary>
-        /// App.isReset is set only while a device is connected. FactoryReset is called in either
-        /// case.
+        /// b is true only when the user picks the OK choice. App.isReset is set only while a
+        /// device is connected.
         /// </summary>
         void ResetHandleAction(bool b)
         {
-            if (App.bluetooth.IsDeviceConnected())
+            if (b)
             {
-                App.isReset = true;
+                if (App.bluetooth.IsDeviceConnected())
+                {
+                    App.isReset = true;
+                }
+                App.deviceController.FactoryReset();
             }
-            App.deviceController.FactoryReset();
         }
 
         /// <summary>

@@ -101,7 +101,9 @@ namespace Xamarin.Forms
 
             public Assembly[] GetAssemblies()
             {
-                return AppDomain.CurrentDomain.GetAssemblies();
+                // The app's own load context, so a second copy of the app in the same process
+                // (as the tests load it) registers its own types.
+                return System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(Forms).Assembly).Assemblies.ToArray();
             }
 
             public string GetHash(string input)

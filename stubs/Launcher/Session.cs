@@ -57,9 +57,7 @@ namespace Zalvito.Launcher
             {
                 if (e is InvalidOperationException && e.InnerException != null)
                     e = e.InnerException;
-                if (e is IndexOutOfRangeException)
-                    error = "missing argument";
-                else if (e is ArgumentException || e is FormatException)
+                if (e is CommandException || e is IOException)
                     error = e.Message;
                 else
                 {
@@ -91,7 +89,7 @@ namespace Zalvito.Launcher
                     names.TryAdd(pair.Value, pair.Key);
                 foreach (Element e in shown)
                 {
-                    string text = Describe(e, names);
+                    string text = Describe(e, names)?.Trim();
                     if (!string.IsNullOrEmpty(text))
                         sb.Append("  ").Append(text.Replace("\n", "\n    ")).Append('\n');
                 }
@@ -101,13 +99,15 @@ namespace Zalvito.Launcher
             foreach (Dialog d in Host.Dialogs)
             {
                 sb.Append("dialog: ");
-                if (!string.IsNullOrEmpty(d.Title))
-                    sb.Append(d.Title).Append(" / ");
-                sb.Append(d.Message);
+                sb.Append(string.Join(" / ", new[] { d.Title, d.Message }.Where(t => !string.IsNullOrEmpty(t))));
                 foreach (string choice in d.Choices)
                     sb.Append(" [").Append(choice).Append(']');
                 sb.Append('\n');
             }
+            // What the user would hear: the tone that plays and its volume.
+            string sound = Audio.Playing;
+            if (sound != null)
+                sb.Append("sound: ").Append(sound).Append(" volume ").Append(Audio.Volume.Left.ToString("0.######", CultureInfo.InvariantCulture)).Append('\n');
             return sb.ToString();
         }
 
@@ -115,7 +115,12 @@ namespace Zalvito.Launcher
         {
             string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             string rest = w.Length > 1 ? line.Substring(w[0].Length).Trim() : "";
-            switch (w.Length == 0 ? "screen" : w[0])
+            string command = w.Length == 0 ? "screen" : w[0];
+            string Arg(int i) => i < w.Length ? w[i] : throw new CommandException("missing argument");
+            // An open dialog covers the page, as on Android: only it takes input then.
+            if ((command == "tap" || command == "touch" || command == "slide" || command == "swipe") && Host.Dialogs.Count > 0)
+                throw new CommandException("a dialog is open: answer it (or back) first");
+            switch (command)
             {
                 case "tap":
                     Host.Run(() => Tap(rest));
@@ -124,38 +129,46 @@ namespace Zalvito.Launcher
                     Touch(w);
                     break;
                 case "slide":
-                    Host.Run(() => Need<Slider>(w[1]).Value = Number(w[2]));
+                    Host.Run(() => Need<Slider>(Arg(1)).Value = Number(Arg(2)));
                     break;
                 case "swipe":
-                    Host.Run(() => Swipe(Need<CarouselViewControl>(w[1]), (int)Number(w[2])));
+                    Host.Run(() => Swipe(Need<CarouselViewControl>(Arg(1)), (int)Number(Arg(2))));
                     break;
                 case "back":
-                    Host.Run(() => Activities.Current.OnBackPressed());
+                    // As on Android, back cancels an open dialog (its last button); a loading one ignores it.
+                    Dialog open = Host.Dialogs.LastOrDefault();
+                    if (open == null)
+                        Host.Run(() => Activities.Current.OnBackPressed());
+                    else if (open.Choices.Length > 0)
+                        Host.Answer(open, open.Choices.Length - 1);
                     break;
                 case "answer":
                     Answer(rest);
                     break;
                 case "headset":
-                    Headset headset = w[1] == "zalvito" ? Devices.Zalvito : w[1] == "space2" ? Devices.Space2
-                        : throw new ArgumentException("headset is zalvito or space2");
-                    Devices.SetHeadsetOn(headset, OnOff(w[2]));
+                    Headset headset = Arg(1) == "zalvito" ? Devices.Zalvito : Arg(1) == "space2" ? Devices.Space2
+                        : throw new CommandException("headset is zalvito or space2");
+                    Devices.SetHeadsetOn(headset, OnOff(Arg(2)));
                     break;
                 case "bluetooth":
-                    Devices.SetBluetoothOn(OnOff(w[1]));
+                    Devices.SetBluetoothOn(OnOff(Arg(1)));
                     break;
                 case "wait":
-                    Thread.Sleep(TimeSpan.FromSeconds(Number(w[1])));
+                    Thread.Sleep(TimeSpan.FromSeconds(Number(Arg(1))));
                     break;
                 case "screen":
                     break;
                 case "save":
-                    SKImage frame = OnMain(() => Need<SKCanvasView>(w[1]).LastFrame)
-                        ?? throw new ArgumentException(w[1] + " has drawn nothing yet");
+                    string file = string.Join(" ", w.Skip(2));
+                    if (file.Length == 0)
+                        throw new CommandException("save takes a canvas's x:Name and a file");
+                    SKImage frame = OnMain(() => Need<SKCanvasView>(Arg(1)).LastFrame)
+                        ?? throw new CommandException(Arg(1) + " has drawn nothing yet");
                     using (SKData data = frame.Encode(SKEncodedImageFormat.Png, 100))
-                        File.WriteAllBytes(rest.Substring(w[1].Length).Trim(), data.ToArray());
+                        File.WriteAllBytes(file, data.ToArray());
                     break;
                 default:
-                    throw new ArgumentException("unknown command " + w[0]
+                    throw new CommandException("unknown command " + w[0]
                         + " (tap, touch, slide, swipe, back, answer, headset, bluetooth, wait, screen, save, quit)");
             }
         }
@@ -164,16 +177,18 @@ namespace Zalvito.Launcher
         /// tap gesture of the element or its nearest ancestor that has one.</summary>
         static void Tap(string x)
         {
+            if (x.Length == 0)
+                throw new CommandException("tap needs an x:Name, a shown text or an image file");
             List<Element> shown = Shown(FindTop());
             Element e = Names(shown).FirstOrDefault(p => p.Key == x).Value
-                ?? shown.FirstOrDefault(s => TextOf(s) == x)
+                ?? shown.FirstOrDefault(s => TextOf(s)?.Trim() == x)
                 ?? shown.FirstOrDefault(s => ImageFile(s) == x)
                 ?? shown.FirstOrDefault(s => TextOf(s)?.IndexOf(x, StringComparison.OrdinalIgnoreCase) >= 0)
-                ?? throw new ArgumentException("nothing shown is called " + x);
+                ?? throw new CommandException("nothing shown is called " + x);
             if (e is IButtonController button)
             {
                 if (!((VisualElement)e).IsEnabled)
-                    throw new ArgumentException(x + " is disabled");
+                    throw new CommandException(x + " is disabled");
                 // The order of Forms' Android button: pressed on down, released on up, then the click.
                 button.SendPressed();
                 button.SendReleased();
@@ -186,24 +201,24 @@ namespace Zalvito.Launcher
                 if (taps == null || taps.Count == 0)
                     continue;
                 if (!((View)p).IsEnabled)
-                    throw new ArgumentException(x + " is disabled");
-                MethodInfo send = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic);
+                    throw new CommandException(x + " is disabled");
+                MethodInfo send = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 foreach (var tap in taps)
                     send.Invoke(tap, BindingFlags.DoNotWrapExceptions, null, new object[] { p }, null);
                 return;
             }
-            throw new ArgumentException(x + " does not respond to a tap");
+            throw new CommandException(x + " does not respond to a tap");
         }
 
         /// <summary>Presses at the first point, moves through the middle ones and lifts at the
         /// last, in Forms units relative to the element, as Android's motion events.</summary>
         static void Touch(string[] w)
         {
-            Android.Views.View view = OnMain(() => Renderer.NativeView(Need<VisualElement>(w[1])))
-                ?? throw new ArgumentException(w[1] + " takes no touches");
             int points = (w.Length - 2) / 2;
             if (points < 1 || w.Length % 2 != 0)
-                throw new ArgumentException("touch takes a name and x y pairs");
+                throw new CommandException("touch takes a name and x y pairs");
+            Android.Views.View view = OnMain(() => Renderer.NativeView(Need<VisualElement>(w[1])))
+                ?? throw new CommandException(w[1] + " takes no touches");
             int events = Math.Max(points, 2);
             long downTime = Environment.TickCount64;
             for (int i = 0; i < events; i++)
@@ -221,16 +236,16 @@ namespace Zalvito.Launcher
         static void Swipe(CarouselViewControl carousel, int position)
         {
             if (position < 0 || position >= Count(carousel.ItemsSource))
-                throw new ArgumentException("the carousel has no item " + position);
+                throw new CommandException("the carousel has no item " + position);
             carousel.Position = position;
         }
 
         static void Answer(string choice)
         {
-            Dialog d = Host.Dialogs.LastOrDefault() ?? throw new ArgumentException("no dialog is open");
+            Dialog d = Host.Dialogs.LastOrDefault() ?? throw new CommandException("no dialog is open");
             int i = Array.FindIndex(d.Choices, c => string.Equals(c, choice, StringComparison.OrdinalIgnoreCase));
             if (i < 0 && !int.TryParse(choice, out i) || i < 0 || i >= d.Choices.Length)
-                throw new ArgumentException("the dialog has no choice " + choice);
+                throw new CommandException("the dialog has no choice " + choice);
             Host.Answer(d, i);
         }
 
@@ -284,8 +299,11 @@ namespace Zalvito.Launcher
 
         static T Need<T>(string name) where T : class
         {
-            return Names(Shown(FindTop())).FirstOrDefault(p => p.Key == name).Value as T
-                ?? throw new ArgumentException("no " + typeof(T).Name + " called " + name + " is shown");
+            // An element with no x:Name is called by its type (e.g. "Slider"): the first shown one.
+            List<Element> shown = Shown(FindTop());
+            return Names(shown).FirstOrDefault(p => p.Key == name).Value as T
+                ?? (name == typeof(T).Name ? shown.OfType<T>().FirstOrDefault() : null)
+                ?? throw new CommandException("no " + typeof(T).Name + " called " + name + " is shown");
         }
 
         static string TextOf(Element e)
@@ -318,7 +336,7 @@ namespace Zalvito.Launcher
                 case Entry entry:
                     return "entry " + name + ": " + entry.Text;
                 case Slider s:
-                    return "slider " + name + ": " + s.Value.ToString("0.###", CultureInfo.InvariantCulture);
+                    return "slider " + (name ?? "Slider") + ": " + s.Value.ToString("0.###", CultureInfo.InvariantCulture);
                 case CarouselViewControl c:
                     return "carousel " + name + ": " + c.Position + " of " + Count(c.ItemsSource);
                 case SKCanvasView:
@@ -334,12 +352,21 @@ namespace Zalvito.Launcher
 
         static double Number(string s)
         {
-            return double.Parse(s, CultureInfo.InvariantCulture);
+            return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d
+                : throw new CommandException("not a number: " + s);
         }
 
         static bool OnOff(string s)
         {
-            return s == "on" ? true : s == "off" ? false : throw new ArgumentException("on or off, not " + s);
+            return s == "on" ? true : s == "off" ? false : throw new CommandException("on or off, not " + s);
+        }
+
+        /// <summary>A mistake in the typed command, as opposed to an exception of the app.</summary>
+        class CommandException : Exception
+        {
+            public CommandException(string message) : base(message)
+            {
+            }
         }
 
         static T OnMain<T>(Func<T> f)

@@ -39,6 +39,16 @@ namespace Zalvito.Tests
 
         public string Screen() => (string)session.GetType().GetMethod("Screen").Invoke(session, null);
 
+        /// <summary>Lets time pass, half a second a step and 15 s at most, until the page is on
+        /// top; returns the last screen.</summary>
+        public string WaitFor(string page)
+        {
+            string s = Screen();
+            for (int i = 0; i < 30 && !s.StartsWith("== " + page + "\n"); i++)
+                s = Do("wait 0.5");
+            return s;
+        }
+
         public bool Finished => (bool)Get("Finished");
 
         /// <summary>The last exception the app threw, null if none.</summary>

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Threading;
 
 namespace StandIn
 {
@@ -21,6 +22,9 @@ namespace StandIn
         private const int Model = 0x0083;
         private const int HeadLength = 12;
         private const int MaxChunk = 250;
+        // A chunk takes time to come over the radio and go into flash before the next is asked for:
+        // about 3 KB a second, the order of a GAIA upgrade over RFCOMM.
+        private const int BytesPerSecond = 3000;
         // Error code sent when the received image does not walk as sections or is not for this model.
         private const int ErrorImageInvalid = 0x001A;
 
@@ -53,6 +57,7 @@ namespace StandIn
         // Upgrade state: where a new session resumes, whether DATA is awaited, and the image received so far.
         private int resumePoint = DataTransfer;
         private bool receiving;
+        private int storing;
         private readonly List<byte> image = new List<byte>();
 
         public Headset(string name, string address)
@@ -90,6 +95,7 @@ namespace StandIn
         {
             var replies = new List<byte[]>();
             bool reboot = false;
+            int pause;
             lock (gate)
             {
                 if (frame.Length >= 8 && frame[0] == 0xFF && frame[1] == 1 && frame.Length >= 8 + frame[3])
@@ -103,7 +109,10 @@ namespace StandIn
                         Restart();
                     }
                 }
+                pause = storing * 1000 / BytesPerSecond;
+                storing = 0;
             }
+            Thread.Sleep(pause);
             // Raised after the replies are built; the plumbing delivers them, then drops the link.
             if (reboot)
             {
@@ -237,6 +246,7 @@ namespace StandIn
                     if (receiving && data.Length > 0)
                     {
                         image.AddRange(new ArraySegment<byte>(data, 1, data.Length - 1));
+                        storing = data.Length - 1;
                         if (data[0] == 1)
                         {
                             receiving = false;

@@ -1,9 +1,12 @@
 // Stand-in for the page hosting of Xamarin.Forms' Android platform: it shows the top page (sending
 // Appearing and Disappearing as pages come and go), lays it out at the screen size, gives each
 // element a native view with its effects attached, handles the back key and shows DisplayAlert.
+// Modal pushes and pops complete after a transition, as on Android.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using Android.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
@@ -18,6 +21,7 @@ namespace StandIn
         static Application app;
         static Page shown;
         static bool layoutPosted;
+        static readonly List<Page> modals = new List<Page>();
         static readonly HashSet<Page> realized = new HashSet<Page>();
         static readonly ConditionalWeakTable<VisualElement, View> views = new ConditionalWeakTable<VisualElement, View>();
 
@@ -32,10 +36,8 @@ namespace StandIn
         {
             get
             {
-                if (app == null)
-                    return null;
-                var modals = app.NavigationProxy.ModalStack;
-                return modals.Count > 0 ? modals[modals.Count - 1] : app.MainPage;
+                lock (modals)
+                    return modals.Count > 0 ? modals[modals.Count - 1] : app?.MainPage;
             }
         }
 
@@ -46,19 +48,21 @@ namespace StandIn
                 Host.Run(DoLayout);
         }
 
-        /// <summary>LoadApplication: follows the application's pages from now on.</summary>
+        /// <summary>LoadApplication: the application's modal navigation goes through the platform from now on.</summary>
         internal static void Start(Application application)
         {
             app = application;
-            app.ModalPushed += (s, e) => Update();
-            app.ModalPopped += (s, e) => Update();
+            app.NavigationProxy.Inner = new Platform();
             app.PropertyChanged += (s, e) =>
             {
                 if (e.PropertyName == nameof(Application.MainPage))
-                    Update();
+                {
+                    shown?.SendDisappearing();
+                    Show();
+                }
             };
             MessagingCenter.Subscribe<Page, AlertArguments>(app, Page.AlertSignalName, (page, args) => ShowAlert(args));
-            Update();
+            Show();
         }
 
         /// <summary>The back key: the top page may handle it; else the top modal page is popped.</summary>
@@ -69,24 +73,21 @@ namespace StandIn
                 return false;
             if (top.SendBackButtonPressed())
                 return true;
-            if (app.NavigationProxy.ModalStack.Count == 0)
+            if (top == app.MainPage)
                 return false;
             top.Navigation.PopModalAsync();
             return true;
         }
 
-        static void Update()
+        /// <summary>Shows the top page: native views, layout, then Appearing.</summary>
+        static void Show()
         {
             Page top = TopPage;
             // Pages that left the stack lose their native views, which detaches their effects.
             foreach (Page page in realized.ToList())
-                if (page != app.MainPage && !app.NavigationProxy.ModalStack.Contains(page))
+                if (page != app.MainPage && !modals.Contains(page))
                     Release(page);
-            if (top == shown)
-                return;
-            Page old = shown;
             shown = top;
-            old?.SendDisappearing();
             if (top == null)
                 return;
             if (realized.Add(top))
@@ -98,6 +99,111 @@ namespace StandIn
             }
             DoLayout();
             top.SendAppearing();
+        }
+
+        /// <summary>
+        /// Modal navigation as Android's platform does it: the page that leaves gets Disappearing at
+        /// once; the push or pop completes (and the new top page gets Appearing) after the
+        /// transition, here on the main loop's next turn.
+        /// </summary>
+        class Platform : INavigation
+        {
+            public IReadOnlyList<Page> ModalStack
+            {
+                get { lock (modals) return modals.ToList(); }
+            }
+
+            public IReadOnlyList<Page> NavigationStack => new List<Page>();
+
+            public Task PushModalAsync(Page modal)
+            {
+                return PushModalAsync(modal, true);
+            }
+
+            public Task PushModalAsync(Page modal, bool animated)
+            {
+                TopPage?.SendDisappearing();
+                lock (modals)
+                    modals.Add(modal);
+                var done = new TaskCompletionSource<object>();
+                Host.Post(() =>
+                {
+                    if (TopPage == modal)
+                        Show();
+                    done.SetResult(null);
+                });
+                return done.Task;
+            }
+
+            public Task<Page> PopModalAsync()
+            {
+                return PopModalAsync(true);
+            }
+
+            public Task<Page> PopModalAsync(bool animated)
+            {
+                Page modal;
+                lock (modals)
+                {
+                    if (modals.Count == 0)
+                        throw new InvalidOperationException("PopModalAsync failed because modal stack is currently empty.");
+                    modal = modals[modals.Count - 1];
+                    modals.RemoveAt(modals.Count - 1);
+                }
+                modal.SendDisappearing();
+                var done = new TaskCompletionSource<Page>();
+                Host.Post(() =>
+                {
+                    done.SetResult(modal);
+                    Show();
+                });
+                return done.Task;
+            }
+
+            public void InsertPageBefore(Page page, Page before)
+            {
+                throw NotGlobal(nameof(InsertPageBefore));
+            }
+
+            public Task<Page> PopAsync()
+            {
+                throw NotGlobal(nameof(PopAsync));
+            }
+
+            public Task<Page> PopAsync(bool animated)
+            {
+                throw NotGlobal(nameof(PopAsync));
+            }
+
+            public Task PopToRootAsync()
+            {
+                throw NotGlobal(nameof(PopToRootAsync));
+            }
+
+            public Task PopToRootAsync(bool animated)
+            {
+                throw NotGlobal(nameof(PopToRootAsync));
+            }
+
+            public Task PushAsync(Page page)
+            {
+                throw NotGlobal(nameof(PushAsync));
+            }
+
+            public Task PushAsync(Page page, bool animated)
+            {
+                throw NotGlobal(nameof(PushAsync));
+            }
+
+            public void RemovePage(Page page)
+            {
+                throw NotGlobal(nameof(RemovePage));
+            }
+
+            static Exception NotGlobal(string name)
+            {
+                return new InvalidOperationException(name + " is not supported globally on Android, please use a NavigationPage.");
+            }
         }
 
         static void OnDescendantAdded(object sender, ElementEventArgs e)
