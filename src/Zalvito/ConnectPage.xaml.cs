@@ -30,13 +30,17 @@ namespace Zalvito {
             PermissionManager.PermissionGranted += OnPermissionGranted;
             PermissionManager.PermissionRejected += OnPermissionRejected;
 
-            // Raises change notifications for the bound texts so they update after a language
-            // switch.
+            // Updates the texts after a language switch. They are bound to context, not to this
+            // page, and the status changes below set them directly, so the page's own
+            // notifications do not reach them: they are set again in the new language.
             MessagingCenter.Subscribe<SettingsPage>(this, SettingsPage.LanguageChanged, (sender) => {
                 OnPropertyChanged("ConnectTip");
                 OnPropertyChanged("NoPairedHeadPhone");
                 OnPropertyChanged("ConnectNewHeadset");
                 OnPropertyChanged("ConnectOldHeadset");
+                connectTip.Text = AppResources.ConnectTip;
+                connectOldBtn.Text = AppResources.ConnectOldHeadset;
+                connectNewBtn.Text = AppResources.ConnectNewHeadset;
             });
 
             // Sent by ConnectNewHeadsetPage once pairing is done; the scan starts only if the

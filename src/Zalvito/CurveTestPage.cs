@@ -214,6 +214,9 @@ namespace Zalvito
 		{
 			base.OnAppearing();
 			isShowingInfo = false;
+			// Back from the Info page, the next tick plays the band's tone again: the focus
+			// request in OnDisappearing took audio focus from the player, which paused it.
+			lastPosition = -1;
 
 			Zalvito.Droid.MediaPlayerUtils.SetAudioIsFocus(true);
 
@@ -414,7 +417,8 @@ namespace Zalvito
 			//注销MessagingCenter
 			MessagingCenter.Unsubscribe<App> (this, App.OnResumeStr);
 
-			// The Info page only covers this page, so a running test goes on behind it.
+			// The Info page only covers this page, so a running test goes on behind it (its tone
+			// paused until the page shows again).
 			if (isShowingInfo)
 			{
 				base.OnDisappearing ();

@@ -125,6 +125,8 @@ namespace Zalvito
                                             // only way the title picks up a new language.
                                             OnPropertyChanged(nameof(ChooseDevice));
                                         });
+            // SettingsPage switches the language too, while this page is open below it.
+            MessagingCenter.Subscribe<SettingsPage>(this, SettingsPage.LanguageChanged, (sender) => OnPropertyChanged(nameof(ChooseDevice)));
         }
 
         /// <summary>

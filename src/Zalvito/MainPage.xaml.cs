@@ -141,10 +141,11 @@ namespace Zalvito
 
             // The bottom modal stays, so only the pages opened on top of it, such as the settings
             // or custom page, are closed. Each pop is awaited so the count is correct on the next
-            // check.
-            while (Navigation.ModalStack.Count > 1)
+            // check. The app's navigation is asked, since a page that has been popped no longer
+            // sees the stack.
+            while (Application.Current.MainPage.Navigation.ModalStack.Count > 1)
             {
-                await Navigation.PopModalAsync();
+                await Application.Current.MainPage.Navigation.PopModalAsync();
             }
 
             ShowToast(AppResources.ConnectionDropped);

@@ -138,6 +138,9 @@ namespace Zalvito
             App.IsUpdate = false;
             App.IsStartUpdating = false;
             App.bluetooth.DeviceReady -= OnDeviceReady;
+            // A page that has left stops answering the headset, so a later UpdatePage83 is the only
+            // one that sends the image.
+            App.DeviceUpdateDataReceived -= ParseReceivedUpdateData;
         }
 
         async private void OnDeviceReady(object sender, BluetoothDeviceEventArgs e)

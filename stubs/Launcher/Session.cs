@@ -71,7 +71,8 @@ namespace Zalvito.Launcher
             return (error == null ? "" : "error: " + error.Split('\n')[0] + "\n") + Screen();
         }
 
-        /// <summary>The top page's type, the texts it shows, new toasts and open dialogs.</summary>
+        /// <summary>The top page's type, the texts it shows, new toasts, open dialogs, a turned
+        /// screen and the tone that plays.</summary>
         public string Screen()
         {
             if (Finished)
@@ -104,6 +105,8 @@ namespace Zalvito.Launcher
                     sb.Append(" [").Append(choice).Append(']');
                 sb.Append('\n');
             }
+            if (Host.Landscape)
+                sb.Append("screen: landscape\n");
             // What the user would hear: the tone that plays and its volume.
             string sound = Audio.Playing;
             if (sound != null)
@@ -286,15 +289,16 @@ namespace Zalvito.Launcher
         }
 
         /// <summary>x:Name to element, read off the fields that XAML generates in the app's own
-        /// classes, for the shown elements only.</summary>
+        /// classes, then the fields of pages built in code (SettingsPage), for the shown elements only.</summary>
         static IEnumerable<KeyValuePair<string, Element>> Names(List<Element> shown)
         {
             Assembly app = typeof(Zalvito.App).Assembly;
-            foreach (Element owner in shown)
-                for (Type t = owner.GetType(); t != null && t.Assembly == app; t = t.BaseType)
-                    foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (f.IsDefined(typeof(GeneratedCodeAttribute)) && f.GetValue(owner) is Element e && shown.Contains(e))
-                            yield return new KeyValuePair<string, Element>(f.Name, e);
+            foreach (bool generated in new[] { true, false })
+                foreach (Element owner in shown)
+                    for (Type t = owner.GetType(); t != null && t.Assembly == app; t = t.BaseType)
+                        foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                            if (f.IsDefined(typeof(GeneratedCodeAttribute)) == generated && f.GetValue(owner) is Element e && shown.Contains(e))
+                                yield return new KeyValuePair<string, Element>(f.Name, e);
         }
 
         static T Need<T>(string name) where T : class
@@ -331,7 +335,7 @@ namespace Zalvito.Launcher
                     return "[" + (string.IsNullOrEmpty(b.Text) ? ImageFile(b) : b.Text) + "]";
                 case ImageButton ib:
                     return "[" + ImageFile(ib) + "]";
-                case Image i when i.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
+                case Image i when TakesTaps(i):
                     return "(" + ImageFile(i) + ")";
                 case Entry entry:
                     return "entry " + name + ": " + entry.Text;
@@ -343,6 +347,16 @@ namespace Zalvito.Launcher
                     return "canvas " + name;
             }
             return null;
+        }
+
+        /// <summary>An image shows when a tap on it does something: it or a parent takes taps
+        /// (a switch's on/off icon inside a tappable row shows its state).</summary>
+        static bool TakesTaps(Element e)
+        {
+            for (; e != null; e = e.Parent)
+                if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+                    return true;
+            return false;
         }
 
         static int Count(IEnumerable items)

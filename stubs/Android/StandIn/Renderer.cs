@@ -154,8 +154,8 @@ namespace StandIn
                 var done = new TaskCompletionSource<Page>();
                 Host.Post(() =>
                 {
-                    done.SetResult(modal);
                     Show();
+                    done.SetResult(modal);
                 });
                 return done.Task;
             }
