@@ -7,6 +7,7 @@ using System.Runtime.Loader;
 using System.Text.RegularExpressions;
 using SkiaSharp;
 using Xunit;
+using static Zalvito.Tests.Steps;
 
 namespace Zalvito.Tests
 {
@@ -16,48 +17,6 @@ namespace Zalvito.Tests
     /// </summary>
     public class ConnectTests
     {
-        const string Location = "dialog: Allow Zalvito to access this device's location?";
-        const string Dropped = "toast: The headset was disconnected";
-
-        /// <summary>A start where English was picked before, so the picker is skipped.</summary>
-        static Phone Returning()
-        {
-            string dir = Directory.CreateTempSubdirectory("zalvito-test-").FullName;
-            File.WriteAllText(Path.Combine(dir, "preferences.txt"), "language\t0\n");
-            var phone = new Phone(dir);
-            Assert.StartsWith("== SelectDevicePage", phone.WaitFor("SelectDevicePage"));
-            return phone;
-        }
-
-        /// <summary>From SelectDevicePage: the ZALVITO item, then its icon.</summary>
-        static void OpenConnectPage(Phone phone)
-        {
-            phone.Do("swipe carouselViewControl 1");
-            Assert.StartsWith("== ConnectPage\n", phone.Do("tap icon_device_selected.png"));
-        }
-
-        /// <summary>From SelectDevicePage to MainPage through "Connect paired headset".</summary>
-        static string Connect(Phone phone)
-        {
-            OpenConnectPage(phone);
-            if (phone.Do("tap connectOldBtn").Contains(Location))
-                phone.Do("answer Allow");
-            string s = phone.WaitFor("MainPage");
-            Assert.StartsWith("== MainPage\n", s);
-            return s;
-        }
-
-        /// <summary>The headset goes off (the app drops back) and on again, and the app reads it anew.</summary>
-        static string Reconnect(Phone phone)
-        {
-            string s = phone.Do("headset zalvito off") + phone.WaitFor("SelectDevicePage");
-            Assert.Contains(Dropped, s);
-            phone.Do("headset zalvito on");
-            return Connect(phone);
-        }
-
-        static string Preferences(Phone phone) => File.ReadAllText(Path.Combine(phone.DataDir, "preferences.txt"));
-
         /// <summary>SettingsPage's three switches as shown, top to bottom ("on"/"off").</summary>
         static string Switches(string screen) =>
             string.Join(",", Regex.Matches(screen, @"\(switch_(on|off)\.png\)").Select(m => m.Groups[1].Value));

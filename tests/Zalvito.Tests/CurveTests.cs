@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using SkiaSharp;
 using Xunit;
+using static Zalvito.Tests.Steps;
 
 namespace Zalvito.Tests
 {
@@ -14,26 +15,6 @@ namespace Zalvito.Tests
     /// </summary>
     public class CurveTests
     {
-        /// <summary>A data folder of a returning user (English), with more preference lines if given.</summary>
-        static string DataDir(string more = "")
-        {
-            string dir = Directory.CreateTempSubdirectory("zalvito-test-").FullName;
-            File.WriteAllText(Path.Combine(dir, "preferences.txt"), "language\t0\n" + more);
-            return dir;
-        }
-
-        static string Preferences(Phone phone) => File.ReadAllText(Path.Combine(phone.DataDir, "preferences.txt"));
-
-        /// <summary>From SelectDevicePage: connects the paired headset.</summary>
-        static void Connect(Phone phone)
-        {
-            phone.Do("swipe carouselViewControl 1");
-            Assert.StartsWith("== ConnectPage\n", phone.Do("tap icon_device_selected.png"));
-            if (phone.Do("tap connectOldBtn").Contains("dialog:"))
-                phone.Do("answer Allow");
-            Assert.StartsWith("== MainPage\n", phone.WaitFor("MainPage"));
-        }
-
         /// <summary>A start up to MainPage, through the headset or (connectTip) without one.</summary>
         static Phone AtMainPage(string dir, bool headset)
         {
@@ -43,8 +24,7 @@ namespace Zalvito.Tests
                 Connect(phone);
             else
             {
-                phone.Do("swipe carouselViewControl 1");
-                phone.Do("tap icon_device_selected.png");
+                OpenConnectPage(phone);
                 phone.Do("tap connectTip");
                 Assert.StartsWith("== MainPage\n", phone.WaitFor("MainPage"));
             }
@@ -58,18 +38,6 @@ namespace Zalvito.Tests
             phone.Do("touch canvasView 163 278");
             phone.Do("tap Personal EQ");
             Assert.Contains("screen: landscape", phone.WaitFor("CustomPage"));
-        }
-
-        /// <summary>The headset restarts (its EQ comes back as last saved) and the app connects to it
-        /// again. The lost link closes the pages down to SelectDevicePage.</summary>
-        static void Reconnect(Phone phone)
-        {
-            string s = phone.Do("headset zalvito off");
-            for (int i = 0; i < 10 && !s.StartsWith("== SelectDevicePage\n"); i++)
-                s = phone.Do("wait 0.3");
-            Assert.StartsWith("== SelectDevicePage\n", s);
-            phone.Do("headset zalvito on");
-            Connect(phone);
         }
 
         /// <summary>Waits (6 s at most) until the tone of the band plays; returns its ear and volume.</summary>

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static Zalvito.Tests.Steps;
 
 namespace Zalvito.Tests
 {
@@ -13,16 +14,6 @@ namespace Zalvito.Tests
     /// </summary>
     public class Model83Tests
     {
-        /// <summary>A start where English was picked before, on SelectDevicePage with the 83 item shown.</summary>
-        static Phone Returning()
-        {
-            string dir = Directory.CreateTempSubdirectory("zalvito-test-").FullName;
-            File.WriteAllText(Path.Combine(dir, "preferences.txt"), "language\t0\n");
-            var phone = new Phone(dir);
-            Assert.StartsWith("== SelectDevicePage", phone.WaitFor("SelectDevicePage"));
-            return phone;
-        }
-
         /// <summary>Lets time pass until the screen shows the text; returns that screen.</summary>
         static string Until(Phone phone, string text, double seconds)
         {

@@ -1,5 +1,6 @@
 using System.IO;
 using Xunit;
+using static Zalvito.Tests.Steps;
 
 namespace Zalvito.Tests
 {
@@ -9,16 +10,6 @@ namespace Zalvito.Tests
     /// </summary>
     public class StartTests
     {
-        /// <summary>A start where the language was picked before (English), so the picker is skipped.</summary>
-        static Phone Returning()
-        {
-            string dir = Directory.CreateTempSubdirectory("zalvito-test-").FullName;
-            File.WriteAllText(Path.Combine(dir, "preferences.txt"), "language\t0\n");
-            var phone = new Phone(dir);
-            Assert.StartsWith("== SelectDevicePage", phone.WaitFor("SelectDevicePage"));
-            return phone;
-        }
-
         [Fact]
         public void FirstLaunchPicksLanguageAfterTheAgreementAndTheNextStartSkipsIt()
         {
