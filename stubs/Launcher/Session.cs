@@ -27,7 +27,7 @@ namespace Zalvito.Launcher
         public bool Finished => Activities.AllFinished;
 
         /// <summary>The page on top: the last modal page, or the main page.</summary>
-        public Page Top => OnMain(FindTop);
+        public Page Top => Renderer.TopPage;
 
         /// <summary>Starts the app as Android does: the main loop, then the launcher activity.
         /// Once per process: Android's and the app's state is static.</summary>
@@ -80,7 +80,7 @@ namespace Zalvito.Launcher
             var sb = new StringBuilder();
             Host.Run(() =>
             {
-                Page top = FindTop();
+                Page top = Renderer.TopPage;
                 sb.Append("== ").Append(top == null ? "(no page)" : top.GetType().Name).Append('\n');
                 if (top == null)
                     return;
@@ -182,7 +182,7 @@ namespace Zalvito.Launcher
         {
             if (x.Length == 0)
                 throw new CommandException("tap needs an x:Name, a shown text or an image file");
-            List<Element> shown = Shown(FindTop());
+            List<Element> shown = Shown(Renderer.TopPage);
             Element e = Names(shown).FirstOrDefault(p => p.Key == x).Value
                 ?? shown.FirstOrDefault(s => TextOf(s)?.Trim() == x)
                 ?? shown.FirstOrDefault(s => ImageFile(s) == x)
@@ -260,15 +260,6 @@ namespace Zalvito.Launcher
             Host.WaitIdle();
         }
 
-        static Page FindTop()
-        {
-            Page main = Application.Current?.MainPage;
-            if (main == null)
-                return null;
-            var modals = main.Navigation.ModalStack;
-            return modals.Count > 0 ? modals[modals.Count - 1] : main;
-        }
-
         /// <summary>The elements that show, in tree order: nothing hidden, nothing under a
         /// hidden parent, nothing fully transparent.</summary>
         static List<Element> Shown(Element root)
@@ -304,7 +295,7 @@ namespace Zalvito.Launcher
         static T Need<T>(string name) where T : class
         {
             // An element with no x:Name is called by its type (e.g. "Slider"): the first shown one.
-            List<Element> shown = Shown(FindTop());
+            List<Element> shown = Shown(Renderer.TopPage);
             return Names(shown).FirstOrDefault(p => p.Key == name).Value as T
                 ?? (name == typeof(T).Name ? shown.OfType<T>().FirstOrDefault() : null)
                 ?? throw new CommandException("no " + typeof(T).Name + " called " + name + " is shown");
