@@ -25,13 +25,11 @@ namespace Android.Bluetooth
         Disconnected = 0,
         Connecting = 1,
         Connected = 2,
-        Disconnecting = 3,
     }
 
     public enum State
     {
         Off = 10,
-        TurningOn = 11,
         On = 12,
         TurningOff = 13,
     }
@@ -39,7 +37,6 @@ namespace Android.Bluetooth
     public enum Bond
     {
         None = 10,
-        Bonding = 11,
         Bonded = 12,
     }
 

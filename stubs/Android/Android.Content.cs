@@ -63,11 +63,6 @@ namespace Android.Content
         }
 
         /// <summary>Delivers the intent to each receiver whose filter has its action, on the main thread.</summary>
-        public void SendBroadcast(Intent intent)
-        {
-            Broadcast(intent);
-        }
-
         internal static void Broadcast(Intent intent)
         {
             List<Registration> targets;

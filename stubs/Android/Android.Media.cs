@@ -1,8 +1,7 @@
 // Stand-in for Android.Media: a MediaPlayer that keeps Android's player states and timing for WAV
-// sources (no sound comes out), an AudioManager with focus and stream volume, and StandIn.Audio,
+// sources (no sound comes out), an AudioManager with focus (the stream volume is not kept), and StandIn.Audio,
 // where the launcher and tests see what plays.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using Android.Runtime;
 using StandIn;
@@ -22,7 +21,6 @@ namespace Android.Media
 
     public enum AudioFocusRequest
     {
-        Failed = 0,
         Granted = 1,
     }
 
@@ -36,7 +34,6 @@ namespace Android.Media
     {
         internal static readonly AudioManager Instance = new AudioManager();
 
-        readonly Dictionary<Stream, int> volumes = new Dictionary<Stream, int> { [Stream.Music] = 8 };
         object focusOwner;
 
         /// <summary>Grants focus; the listener that held it before loses it (a null listener is this manager's own client).</summary>
@@ -60,16 +57,9 @@ namespace Android.Media
             return 15;
         }
 
-        public int GetStreamVolume(Stream streamType)
-        {
-            lock (this)
-                return volumes[streamType];
-        }
-
+        /// <summary>Nothing reads the stream volume back; the sound line shows the player's own volume.</summary>
         public void SetStreamVolume(Stream streamType, int index, VolumeNotificationFlags flags)
         {
-            lock (this)
-                volumes[streamType] = Math.Clamp(index, 0, GetStreamMaxVolume(streamType));
         }
 
         public interface IOnAudioFocusChangeListener : IJavaObject

@@ -19,13 +19,6 @@ namespace Android.Views
 
         public Context Context { get; }
 
-        /// <summary>The Forms element this view renders (set by the stand-in renderer).</summary>
-        internal Xamarin.Forms.VisualElement Element;
-
-        /// <summary>Laid-out size in pixels.</summary>
-        public int Width => Element == null ? 0 : (int)Math.Max(0, Math.Round(Element.Width * Host.Density));
-        public int Height => Element == null ? 0 : (int)Math.Max(0, Math.Round(Element.Height * Host.Density));
-
         public int PaddingLeft { get; private set; }
         public int PaddingTop { get; private set; }
         public int PaddingRight { get; private set; }
@@ -88,7 +81,6 @@ namespace Android.Views
         PointerDown = 5,
         PointerUp = 6,
         Mask = 0xff,
-        PointerIndexMask = 0xff00,
     }
 
     [Flags]
@@ -121,15 +113,6 @@ namespace Android.Views
         public long EventTime { get; }
         public MotionEventActions Action { get; }
         public MotionEventActions ActionMasked => Action & MotionEventActions.Mask;
-        public int ActionIndex => ((int)Action & (int)MotionEventActions.PointerIndexMask) >> 8;
-        public int PointerCount => 1;
-
-        public int GetPointerId(int pointerIndex)
-        {
-            CheckIndex(pointerIndex);
-            return 0;
-        }
-
         public float GetX()
         {
             return x;
@@ -139,31 +122,12 @@ namespace Android.Views
         {
             return y;
         }
-
-        public float GetX(int pointerIndex)
-        {
-            CheckIndex(pointerIndex);
-            return x;
-        }
-
-        public float GetY(int pointerIndex)
-        {
-            CheckIndex(pointerIndex);
-            return y;
-        }
-
-        void CheckIndex(int pointerIndex)
-        {
-            if (pointerIndex != 0)
-                throw new ArgumentOutOfRangeException(nameof(pointerIndex), "pointerIndex out of range");
-        }
     }
 
     public enum SurfaceOrientation
     {
         Rotation0 = 0,
         Rotation90 = 1,
-        Rotation180 = 2,
         Rotation270 = 3,
     }
 
@@ -218,19 +182,9 @@ namespace Android.Graphics
             argb = (a << 24) | (r << 16) | (g << 8) | b;
         }
 
-        public byte A => (byte)(argb >> 24);
-        public byte R => (byte)(argb >> 16);
-        public byte G => (byte)(argb >> 8);
-        public byte B => (byte)argb;
-
         public static explicit operator int(Color color)
         {
             return color.argb;
-        }
-
-        public override string ToString()
-        {
-            return "#" + ((uint)argb).ToString("X8");
         }
     }
 }

@@ -68,7 +68,6 @@ namespace Android.OS
 
     public enum BuildVersionCodes
     {
-        M = 23,
         P = 28,
     }
 
@@ -117,11 +116,6 @@ namespace Android.Net
                 int colon = text.IndexOf(':');
                 return colon < 0 ? text : text.Substring(colon + 1);
             }
-        }
-
-        public override string ToString()
-        {
-            return text;
         }
     }
 }

@@ -125,11 +125,6 @@ namespace Java.Util
         {
             return value.GetHashCode();
         }
-
-        public override string ToString()
-        {
-            return value.ToString();
-        }
     }
 }
 

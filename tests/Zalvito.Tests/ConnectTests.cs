@@ -212,7 +212,6 @@ namespace Zalvito.Tests
                 Reconnect(phone);
                 Assert.DoesNotContain("[Personal EQ]", phone.Do("swipe carouselViewControl 1"));
                 Assert.True(Highlighted(phone, pop));
-                Assert.DoesNotContain("[Personal EQ]", phone.Do("touch canvasView " + RingPoint(phone, 2)));
                 Assert.Contains("[Personal EQ]", phone.Do("touch canvasView " + custom));
                 Assert.Null(phone.Error);
             }

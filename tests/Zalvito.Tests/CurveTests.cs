@@ -163,6 +163,9 @@ namespace Zalvito.Tests
                     using (SKBitmap bitmap = SKBitmap.Decode(png))
                         Assert.Contains(new SKColor(0xFF, 0x70, 0x4F), bitmap.Pixels);
 
+                    // The start has read both keys; Confirm writes them anew.
+                    string file = Path.Combine(dir, "preferences.txt");
+                    File.WriteAllLines(file, File.ReadAllLines(file).Where(l => !l.StartsWith("TestResultParams\t") && !l.StartsWith("TestGains\t")));
                     s = phone.Do("tap Confirm");
                     Assert.StartsWith("== CustomPage\n", s);
                     string prefs = Preferences(phone);

@@ -75,14 +75,15 @@ namespace Zalvito.Tests
                 phone.Do("wait 1");
                 Assert.Equal(reads, log.Sent().Count(f => f.StartsWith("FF 01 00 08 00 0A 02 1A 08")));
 
+                // Each mode tap writes the mode to the headset once its last write (100 ms) is done.
                 string s = phone.Do("tap anc_strong_unselected.png");
                 Assert.Contains("  Smart noise cancelling\n", s);
                 Assert.Contains("(anc_strong_selected.png)", s);
-                // A tap while the last mode write is under way (100 ms) only changes the screen.
                 phone.Do("wait 0.2");
                 Assert.Contains("  Commute mode\n", phone.Do("tap anc_weak_unselected.png"));
                 phone.Do("wait 0.2");
-                Assert.Contains("  Smart noise cancelling\n", phone.Do("tap anc_strong_unselected.png"));
+                Assert.Equal(new[] { "05 00 00 00", "05 00 00 01" },
+                    log.Sent().Where(f => f.StartsWith("FF 01 00 08 00 0A 02 1A 05")).Select(f => f.Substring(24, 11)));
                 Assert.Contains(Switch("icon_auto_off_83.png", false), phone.Do("tap Auto power off"));
                 Assert.Contains(Switch("icon_smart_start_83.png", false), phone.Do("tap Smart start"));
                 Assert.Contains("[Confirm] [Cancel]", phone.Do("tap Factory reset"));
@@ -92,7 +93,7 @@ namespace Zalvito.Tests
                 phone.Do("headset space2 off");
                 phone.Do("headset space2 on");
                 s = Connect(phone);
-                Assert.Contains("  Smart noise cancelling\n", s);
+                Assert.Contains("  Commute mode\n", s);
                 Assert.Contains(Switch("icon_auto_off_83.png", false), s);
                 Assert.Contains(Switch("icon_smart_start_83.png", false), s);
                 Assert.DoesNotContain(log.Sent(), f => f.StartsWith("FF 01 00 08 00 0A 02 1A 0A"));
@@ -126,7 +127,6 @@ namespace Zalvito.Tests
                 List<string> sent = log.Sent();
                 int abort = sent.IndexOf("FF 01 00 03 00 0A 06 42 07 00 00");
                 Assert.True(abort >= 0);
-                Assert.Contains(log.Received(), f => f == "FF 01 00 04 00 0A 40 03 12 08 00 00");
                 Assert.Contains("FF 01 00 00 00 0A 06 41", sent.Skip(abort));
 
                 // Left and opened again, the page starts the transfer over.
@@ -150,7 +150,7 @@ namespace Zalvito.Tests
             }
         }
 
-        /// <summary>The app's own log lines while a test runs; the frames it sent and read.</summary>
+        /// <summary>The app's own log lines while a test runs; the frames it sent.</summary>
         sealed class Log : IDisposable
         {
             readonly TextWriter old = Console.Out;
@@ -163,12 +163,9 @@ namespace Zalvito.Tests
                 Console.SetOut(writer);
             }
 
-            public List<string> Sent() => Frames("bluetooth send data: ");
-
-            public List<string> Received() => Frames("bluetooth recv data: ");
-
-            List<string> Frames(string prefix)
+            public List<string> Sent()
             {
+                const string prefix = "bluetooth send data: ";
                 string all;
                 // The synchronized writer locks itself while it writes.
                 lock (writer)

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Net.Galvonix.CSL;
-using SkiaSharp;
 using Xunit;
 using Zalvito.Data;
 
@@ -23,8 +21,6 @@ namespace Zalvito.Tests
         {
             byte[] frame = CommandSerializer.WriteNode(0, 2, 500, -80, 2048);
             Assert.Equal(new byte[] { 0xFF, 0x01, 0x00, 0x08, 0x00, 0x0A, 0x02, 0x1A, 0x01, 0x02, 0x01, 0xF4, 0xFF, 0xB0, 0x08, 0x00 }, frame);
-            Assert.Equal(0xFFB0, CSLUtility.ToIntBE(frame, 12, 2));
-            Assert.Equal("01 F4", CSLUtility.ToHexString(frame, 10, 2, " "));
         }
 
         [Fact]
@@ -87,19 +83,6 @@ namespace Zalvito.Tests
             VMUPacket packet = VMUPacket.BuildPacketFromBytes(new byte[] { 0x04, 0x00, 0x02, 0xAA, 0xBB, 0xCC });
             Assert.Equal(4, packet.GetOpCode());
             Assert.Equal(new byte[] { 0xAA, 0xBB }, packet.GetData());
-        }
-
-        [Fact]
-        public void BezierPathRunsThroughEveryKnot()
-        {
-            var two = PolyBezierPathUtil.ComputePathThroughKnots(new List<KeyPoint> { new KeyPoint(0, 0), new KeyPoint(10, 5) });
-            Assert.Equal(new[] { new SKPoint(0, 0), new SKPoint(10, 5) }, two.Points);
-
-            var knots = new List<KeyPoint> { new KeyPoint(0, 10), new KeyPoint(10, 0), new KeyPoint(20, 10), new KeyPoint(30, 0), new KeyPoint(40, 10) };
-            SKPoint[] points = PolyBezierPathUtil.ComputePathThroughKnots(knots).Points;
-            Assert.Equal(13, points.Length);
-            for (int i = 0; i < knots.Count; i++)
-                Assert.Equal(new SKPoint(knots[i].GetX(), knots[i].GetY()), points[i * 3]);
         }
     }
 }

@@ -229,7 +229,6 @@ namespace StandIn
                 : visual is Label ? new Android.Widget.TextView(context)
                 : visual is Layout ? new ViewGroup(context)
                 : new View(context);
-            view.Element = visual;
             views.Add(visual, view);
             visual.IsPlatformEnabled = true;
             visual.EffectControlProvider = new EffectProvider(view, new ViewGroup(context));
