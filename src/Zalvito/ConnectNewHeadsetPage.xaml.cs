@@ -41,8 +41,9 @@ namespace Zalvito
                        pointBig.IsVisible = false;
                        count = -1;
                    }
-                   // Returning true keeps the timer repeating.
-                   return true;
+                   // The timer repeats while the page is open; a closed (popped) page has lost
+                   // its parent, and the timer stops.
+                   return Parent != null;
                });
 
             MessagingCenter.Subscribe<SettingsPage>(this, SettingsPage.LanguageChanged, (sender) =>

@@ -25,8 +25,8 @@ namespace Zalvito {
 
             App.bluetooth.BluetoothDeviceNameFilter = BluetoothLeDeviceName;
 
-            // These static events are subscribed here and never unsubscribed, so each instance of
-            // this page stays attached to them.
+            // These static events are subscribed here and unsubscribed in OnParentSet once the
+            // page is closed.
             PermissionManager.PermissionGranted += OnPermissionGranted;
             PermissionManager.PermissionRejected += OnPermissionRejected;
 
@@ -130,6 +130,18 @@ namespace Zalvito {
             base.OnDisappearing();
         }
 
+        /// <summary>
+        /// A page loses its parent when it is popped: it is closed for good, so it lets go of the
+        /// static permission events.
+        /// </summary>
+        protected override void OnParentSet() {
+            base.OnParentSet();
+            if (Parent == null) {
+                PermissionManager.PermissionGranted -= OnPermissionGranted;
+                PermissionManager.PermissionRejected -= OnPermissionRejected;
+            }
+        }
+
         private void OnDeviceConnectFailed(object sender, EventArgs e) {
             Device.BeginInvokeOnMainThread(() => {
                 connectTip.Text = AppResources.ConnectTip;
@@ -139,15 +151,19 @@ namespace Zalvito {
         }
 
         private void OnSearchTimeOut(object sender, EventArgs e) {
-            connectTip.Text = AppResources.ConnectTip;
-            connectOldBtn.IsEnabled = true;
-            connectNewBtn.IsEnabled = true;
+            Device.BeginInvokeOnMainThread(() => {
+                connectTip.Text = AppResources.ConnectTip;
+                connectOldBtn.IsEnabled = true;
+                connectNewBtn.IsEnabled = true;
+            });
         }
 
         private void OnSearchingStarted(object sender, EventArgs e) {
-            connectTip.Text = AppResources.ConnectSearching;
-            connectOldBtn.IsEnabled = false;
-            connectNewBtn.IsEnabled = false;
+            Device.BeginInvokeOnMainThread(() => {
+                connectTip.Text = AppResources.ConnectSearching;
+                connectOldBtn.IsEnabled = false;
+                connectNewBtn.IsEnabled = false;
+            });
         }
 
         /// <summary>
@@ -155,7 +171,9 @@ namespace Zalvito {
         /// are ignored.
         /// </summary>
         private void OnDeviceFound(object sender, BluetoothScanEventArgs e) {
-            connectTip.Text = AppResources.Connecting;
+            Device.BeginInvokeOnMainThread(() => {
+                connectTip.Text = AppResources.Connecting;
+            });
             App.bluetooth.StopSearching();
             App.bluetooth.ConnectDevice(e.DeviceKey);
         }

@@ -78,8 +78,9 @@ namespace Zalvito
 
 			connectTip.Text = AppResources.ConnectEarPhone;
 
-			// Runs for the life of the page because the callback always returns true; each 100 ms
-			// tick advances the angle 3 degrees, so one lap takes 12 seconds.
+			// Runs for the life of the page: the callback returns false once the page is closed
+			// (popped pages lose their parent). Each 100 ms tick advances the angle 3 degrees, so
+			// one lap takes 12 seconds.
 			Device.StartTimer (TimeSpan.FromMilliseconds (100), () => {
 				curDegress += 3;
 				// Wraps the angle before the float grows large enough to lose precision; 3,600,000
@@ -94,16 +95,29 @@ namespace Zalvito
 				// height to reach the middle. At 0 degrees X is 0 and Y sits at the top; at 90
 				// degrees X is half the free width.
 				indicatorImg.TranslationX = Math.Sin (curDegress * Math.PI / 180) * (imgLayout.Width - indicatorImg.Width) / 2;
-				indicatorImg.TranslationY = (imgLayout.Height - indicatorImg.Height) / 2 - Math.Cos (curDegress * Math.PI / 180) * imgLayout.Height / 2;
-				return true;
+				indicatorImg.TranslationY = (imgLayout.Height - indicatorImg.Height) / 2 - Math.Cos (curDegress * Math.PI / 180) * (imgLayout.Height - indicatorImg.Height) / 2;
+				return Parent != null;
 			});
 
 			App.bluetooth.BluetoothDeviceNameFilter = BluetoothHeadsetName;
 
-			// These handlers are added in the constructor and never removed, so they stay attached
-			// for as long as the page object lives.
+			// These handlers are added in the constructor and removed in OnParentSet once the page
+			// is closed.
 			PermissionManager.PermissionGranted += OnPermissionGranted;
 			PermissionManager.PermissionRejected += OnPermissionRejected;
+		}
+
+		/// <summary>
+		/// A page loses its parent when it is popped: it is closed for good, so it lets go of the
+		/// static permission events.
+		/// </summary>
+		protected override void OnParentSet ()
+		{
+			base.OnParentSet ();
+			if (Parent == null) {
+				PermissionManager.PermissionGranted -= OnPermissionGranted;
+				PermissionManager.PermissionRejected -= OnPermissionRejected;
+			}
 		}
 
 		protected override void OnAppearing ()
@@ -152,22 +166,28 @@ namespace Zalvito
 
 		private void OnSearchTimeOut (object sender, EventArgs e)
 		{
-			connectTip.Text = AppResources.ConnectEarPhone;
-			connectTip.IsEnabled = true;
+			Device.BeginInvokeOnMainThread (() => {
+				connectTip.Text = AppResources.ConnectEarPhone;
+				connectTip.IsEnabled = true;
 
-			Navigation.PopModalAsync ();
-			Navigation.PushModalAsync (new ConnectHelpPage83 ());
+				Navigation.PopModalAsync ();
+				Navigation.PushModalAsync (new ConnectHelpPage83 ());
+			});
 		}
 
 		private void OnSearchingStarted (object sender, EventArgs e)
 		{
-			connectTip.IsEnabled = false;
-			connectTip.Text = AppResources.ConnectSearching;
+			Device.BeginInvokeOnMainThread (() => {
+				connectTip.IsEnabled = false;
+				connectTip.Text = AppResources.ConnectSearching;
+			});
 		}
 
 		private void OnDeviceFound (object sender, BluetoothScanEventArgs e)
 		{
-			connectTip.Text = AppResources.Connecting;
+			Device.BeginInvokeOnMainThread (() => {
+				connectTip.Text = AppResources.Connecting;
+			});
 			// Stops scanning before connecting, and stores the key so later reads target this
 			// device.
 			App.bluetooth.StopSearching ();

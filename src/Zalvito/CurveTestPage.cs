@@ -215,7 +215,7 @@ namespace Zalvito
 			base.OnAppearing();
 			isShowingInfo = false;
 			// Back from the Info page, the next tick plays the band's tone again: the focus
-			// request in OnDisappearing took audio focus from the player, which paused it.
+			// request below takes audio focus from the player, which pauses it.
 			lastPosition = -1;
 
 			Zalvito.Droid.MediaPlayerUtils.SetAudioIsFocus(true);
@@ -417,8 +417,8 @@ namespace Zalvito
 			//注销MessagingCenter
 			MessagingCenter.Unsubscribe<App> (this, App.OnResumeStr);
 
-			// The Info page only covers this page, so a running test goes on behind it (its tone
-			// paused until the page shows again).
+			// The Info page only covers this page, so a running test and its tone go on behind
+			// it.
 			if (isShowingInfo)
 			{
 				base.OnDisappearing ();

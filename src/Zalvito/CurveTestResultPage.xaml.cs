@@ -265,7 +265,7 @@ namespace Zalvito
             float customCanvasWidth = canvasWidth - gap * 2;
             float customCanvasHight = canvasHight - gap * 2;
 
-            SKPaint paint = new SKPaint
+            using SKPaint paint = new SKPaint
             {
                 Style = SKPaintStyle.StrokeAndFill,
                 IsAntialias = true,
@@ -325,7 +325,7 @@ namespace Zalvito
         /// <param name="isGoldenCurve"></param>
         void GetCurvePath(SKCanvas canvas, bool isGoldenCurve)
         {
-            SKPath linePath = new SKPath();
+            using SKPath linePath = new SKPath();
             listPoints.Clear();
             List<CustomBall> balls = isGoldenCurve ? goldenCurveBalls : customBalls;
             for (int j = 0; j < balls.Count; j++)
@@ -376,7 +376,7 @@ namespace Zalvito
         /// <param name="isGoldenCurve"></param>
         void DrawCurvePath(SKCanvas canvas, bool isGoldenCurve)
         {
-            SKPaint paint = new SKPaint
+            using SKPaint paint = new SKPaint
             {
                 Style = SKPaintStyle.Stroke,
                 StrokeWidth = DensityUtils.dp2px(1),
@@ -389,7 +389,7 @@ namespace Zalvito
 
             //画多条连续曲线
             int count = 5;
-            SKPath nextPath = new SKPath();
+            using SKPath nextPath = new SKPath();
             SKColor[] colors = isGoldenCurve
                 ? new[]
                 {
@@ -450,14 +450,14 @@ namespace Zalvito
             }
 
             //画单条不偏移的曲线
-            SKPaint nativPaint = new SKPaint
+            using SKPaint nativPaint = new SKPaint
             {
                 Style = SKPaintStyle.Stroke,
                 StrokeWidth = DensityUtils.dp2px(2),
                 IsAntialias = true
             };
             nativPaint.Color = isGoldenCurve ? SKColor.Parse(goldenColor) : SKColor.Parse("#FF704F");
-            SKPath path = new SKPath();
+            using SKPath path = new SKPath();
             // The solid 2 dp curve is drawn last, so it sits on top of the dashed echo lines.
             for (int j = 0; j < listPoints.Count; j++)
             {

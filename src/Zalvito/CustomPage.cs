@@ -125,6 +125,20 @@ namespace Zalvito
             return false;
         }
 
+        /// <summary>
+        /// A page loses its parent when it is popped: it is closed for good, so it drops the
+        /// subscriptions the constructor made.
+        /// </summary>
+        protected override void OnParentSet()
+        {
+            base.OnParentSet();
+            if (Parent == null)
+            {
+                MessagingCenter.Unsubscribe<CurveTestResultPage>(this, CurveTestResultPage.UseCurveTestResult);
+                MessagingCenter.Unsubscribe<IActivityUtil>(this, App.AndroidOnBackPressed);
+            }
+        }
+
         protected override void OnAppearing()
         {
             base.OnAppearing();
@@ -166,7 +180,7 @@ namespace Zalvito
             float customCanvasWidth = canvasWidth - gap * 2;
             float customCanvasHight = canvasHight - gap * 2;
 
-            SKPaint paint = new SKPaint
+            using SKPaint paint = new SKPaint
             {
                 Style = SKPaintStyle.StrokeAndFill,
                 IsAntialias = true,
@@ -185,7 +199,7 @@ namespace Zalvito
 
         private void GetCurvePath(SKCanvas canvas)
         {
-            SKPath path = new SKPath();
+            using SKPath path = new SKPath();
             listPoints.Clear();
 
             for (int index = 0; index < customBalls.Count; index++)
@@ -232,7 +246,7 @@ namespace Zalvito
 
         private void DrawCurvePath(SKCanvas canvas)
         {
-            SKPaint paint = new SKPaint
+            using SKPaint paint = new SKPaint
             {
                 Style = SKPaintStyle.Stroke,
                 StrokeWidth = DensityUtils.dp2px(1),
@@ -240,7 +254,7 @@ namespace Zalvito
                 Color = SKColor.Parse("#655F5F")
             };
             int pathCount = 15;
-            SKPath tmpPath = new SKPath();
+            using SKPath tmpPath = new SKPath();
             // Draws 15 copies of the curve scaled from 1/15 to full height, which shades the area
             // between the centre line and the curve.
             for (int j = 1; j <= pathCount; j++)
@@ -262,14 +276,14 @@ namespace Zalvito
                 canvas.DrawPath(tmpPath, paint);
             }
 
-            SKPaint mainPaint = new SKPaint
+            using SKPaint mainPaint = new SKPaint
             {
                 Style = SKPaintStyle.Stroke,
                 IsAntialias = true,
                 StrokeWidth = DensityUtils.dp2px(4),
                 Color = SKColor.Parse("#FF704F")
             };
-            SKPath mainPath = new SKPath();
+            using SKPath mainPath = new SKPath();
 
             for (int k = 0; k < listPoints.Count; k++)
             {
@@ -406,9 +420,10 @@ namespace Zalvito
             {
                 case TouchActionType.Pressed:
                     // Picks the nearest ball, and it is focused only if it lies within
-                    // CustomBall.touchRadius. This loop expects all five balls to exist.
+                    // CustomBall.touchRadius. Before a repaint rebuilds the balls there are none,
+                    // and nothing is focused.
                     int minRadiusBallIndex = 0;
-                    for (int index = 0; index < 5; index++)
+                    for (int index = 0; index < customBalls.Count; index++)
                     {
                         CustomBall ball = customBalls[index];
                         ball.distanceFromTouch = DistanceOf(x, y, ball.centerX, ball.centerY);
@@ -419,7 +434,7 @@ namespace Zalvito
                         }
 
                     }
-                    if (customBalls[minRadiusBallIndex].distanceFromTouch <= CustomBall.touchRadius)
+                    if (customBalls.Count > 0 && customBalls[minRadiusBallIndex].distanceFromTouch <= CustomBall.touchRadius)
                     {
                         curFocusBallIndex = minRadiusBallIndex;
                         IsShowSlider = true;
@@ -483,11 +498,14 @@ namespace Zalvito
                 lastPressBallTopX = curFocusBall.translationX;
             }
             canvasView.InvalidateSurface();
+            // The repaint may come later; the curve pass places the ball's centre now, so the
+            // values below follow this move.
+            GetCurvePath(null);
 
             // curFocusBallIndex is not -1 on every path that reaches here, so it indexes the node
             // directly.
             Data.Node node = listNodes[curFocusBallIndex];
-            // Inverse of the axis in InitBall. It reads centerX as set by the latest curve pass
+            // Inverse of the axis in InitBall. It reads centerX as set by the curve pass above
             // rather than translationX.
             node.freq = (int)(20 * Math.Pow(10, (3 * curFocusBall.centerX / canvasWidth)));
 

@@ -133,6 +133,22 @@ namespace Zalvito
             });
         }
 
+        /// <summary>
+        /// A page loses its parent when it is popped: it is closed for good, so it drops the
+        /// subscriptions the constructor made.
+        /// </summary>
+        protected override void OnParentSet()
+        {
+            base.OnParentSet();
+            if (Parent == null)
+            {
+                MessagingCenter.Unsubscribe<MainPageTwo>(this, MainPageTwo.ClickPersionalEQ);
+                App.bluetooth.DeviceDisconnected -= OnDeviceDisconnected;
+                MessagingCenter.Unsubscribe<IActivityUtil>(this, "BluetoothDisConnected");
+                MessagingCenter.Unsubscribe<Bluetooth.IBluetooth>(this, "BluetoothDisConnected");
+            }
+        }
+
         async void DoDeviceDisconnected()
         {
             // A disconnect always leaves the app with rotation off, even if another page had

@@ -288,6 +288,23 @@ namespace Zalvito
         }
 
         /// <summary>
+        /// A page loses its parent when it is popped: it is closed for good, so it drops the
+        /// subscriptions the constructor made.
+        /// </summary>
+        protected override void OnParentSet()
+        {
+            base.OnParentSet();
+            if (Parent == null)
+            {
+                App.bluetooth.DeviceDisconnected -= OnDeviceDisconnected;
+                MessagingCenter.Unsubscribe<Libs.IActivityUtil>(this, "BluetoothDisConnected");
+                MessagingCenter.Unsubscribe<Bluetooth.IBluetooth>(this, "BluetoothDisConnected");
+                MessagingCenter.Unsubscribe<SelectLanguagePage>(this, SelectLanguagePage.LanguageChanged);
+                MessagingCenter.Unsubscribe<App>(this, "ReceivedStatusDataComplete");
+            }
+        }
+
+        /// <summary>
         /// Pops modals until exactly one is left, so the bottom modal stays open. It sets
         /// App.isReset and then shows a toast once the stack is down to one.
         /// </summary>
@@ -522,8 +539,8 @@ namespace Zalvito
 
         /// <summary>
         /// The mode is stored on the device model before the busy check, so a tap during a pending
-        /// write still updates App.device.CurAncMode. That tap starts no write of its own.
-        /// isDeviceBusy is cleared only after WriteStatus completes.
+        /// write still updates App.device.CurAncMode. That tap starts no write of its own: once
+        /// the pending write completes, a mode that changed meanwhile is written.
         /// </summary>
         private async void SyncDeviceStatus(AncMode ancMode)
         {
@@ -539,6 +556,11 @@ namespace Zalvito
             await App.deviceController.WriteStatus();
 
             isDeviceBusy = false;
+
+            if (App.device.CurAncMode != ancMode)
+            {
+                SyncDeviceStatus(App.device.CurAncMode);
+            }
         }
 
         protected override void OnDisappearing()

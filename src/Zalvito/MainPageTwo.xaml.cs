@@ -67,6 +67,7 @@ namespace Zalvito
 
 		bool eqBitmapsLoaded;// 是否已经解析完Eqbitmap
 		List<SKRegion> sKRegions = new List<SKRegion>();
+		SKPoint regionsCentre;// centre the regions were built for
 		List<SKRect> sKSKRects = new List<SKRect>();
 		int selectedPosition = 1;
 		int lastSelectedPosition = 1;
@@ -154,7 +155,7 @@ namespace Zalvito
 			float paintHighHalf = width / 2f;// 画布宽度的一半
 
 			// 创建画笔
-			SKPaint paint = new SKPaint
+			using SKPaint paint = new SKPaint
 			{
 				Style = SKPaintStyle.StrokeAndFill,
 				IsAntialias = true,
@@ -179,7 +180,7 @@ namespace Zalvito
         {
 			paint.Color = SKColor.Parse("#FF7A54");
 			paint.Style = SKPaintStyle.StrokeAndFill;
-			SKPath path = new SKPath();
+			using SKPath path = new SKPath();
 			SKRect areaRect = new SKRect(canvasWidthHalf - bigCircleRadius,
 				canvasHightHalf - bigCircleRadius,
 				canvasWidthHalf + bigCircleRadius,
@@ -209,16 +210,18 @@ namespace Zalvito
 		/// </summary>
 		void GetSKRegions(SKCanvas canvas, float canvasWidthHalf, float canvasHightHalf)
         {
-			// Regions are built only once, from the radii and centre of the first paint. Later
-			// size changes do not rebuild them, so touch hit-testing keeps the first geometry.
-			if (sKRegions.Count > 0)
+			// Regions are built from the radii and centre of the paint, and built again when the
+			// centre moves (the canvas size changed), so touch hit-testing follows the drawing.
+			if (sKRegions.Count > 0 && regionsCentre == new SKPoint(canvasWidthHalf, canvasHightHalf))
             {
 				return;
 			}
+			sKRegions.Clear();
+			regionsCentre = new SKPoint(canvasWidthHalf, canvasHightHalf);
 			for (int i = 0; i < eqModes.Count; i++)
             {
 				SKRegion skRegion = new SKRegion();
-				SKPath path = new SKPath();
+				using SKPath path = new SKPath();
 				path.MoveTo(canvasWidthHalf, canvasHightHalf);// 画到画布的中间
 				// 获取一部分区域，一个大圆
 				SKPoint startPoint1 = new SKPoint(canvasWidthHalf, canvasHightHalf);
@@ -231,7 +234,7 @@ namespace Zalvito
 				// o'clock. Sector 1 spans 60 to 120, and so on.
 				path.ArcTo(skRectBigCircle, -60 * (i), -60, false);
 
-				SKPath skPathTemp = new SKPath();
+				using SKPath skPathTemp = new SKPath();
 				skPathTemp.MoveTo(canvasWidthHalf, canvasHightHalf);// 画到画布的中间
 				SKPoint startPoint2 = new SKPoint(canvasWidthHalf, canvasHightHalf);
 				SKRect skRectSMallCircle = new SKRect(canvasWidthHalf - smallCircleRadius,
@@ -240,7 +243,7 @@ namespace Zalvito
 						canvasHightHalf + smallCircleRadius);
 				skPathTemp.ArcTo(skRectSMallCircle, -60 * (i), -60, false);
                 
-				SKPath skPathOp = new SKPath();
+				using SKPath skPathOp = new SKPath();
 				// ReverseDifference keeps the big pie slice minus the small one. Each region is
 				// therefore the ring segment between the two circles, and taps on the centre disc
 				// hit nothing.

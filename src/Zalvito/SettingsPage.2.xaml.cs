@@ -35,7 +35,7 @@ namespace Zalvito
             tipTextStyle.Setters.Add(new Setter { Property = Label.FontSizeProperty, Value = 10d });
             tipTextStyle.Setters.Add(new Setter { Property = Label.TextColorProperty, Value = Color.FromHex("#8E8C93") });
 
-            var lineStyle = new Style(typeof(Label));
+            var lineStyle = new Style(typeof(BoxView));
             lineStyle.Setters.Add(new Setter { Property = VisualElement.HeightRequestProperty, Value = 0.5 });
             lineStyle.Setters.Add(new Setter { Property = View.MarginProperty, Value = new Thickness(12, 0, 12, 0) });
             lineStyle.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.FromHex("#55787878") });

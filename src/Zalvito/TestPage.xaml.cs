@@ -51,6 +51,8 @@ namespace Zalvito
 		protected override void OnAppearing()
 		{
 			base.OnAppearing();
+			// OnDisappearing clears the service, so it is fetched again each time the page shows.
+			service = DependencyService.Get<IAudioPlayerService>();
 		}
 
 		protected override void OnDisappearing()
@@ -60,7 +62,7 @@ namespace Zalvito
 				service.Stop();
 			}
 			// Cleared after stopping, so the null checks in the slider handler skip playback calls
-			// once the page has been left.
+			// while the page is hidden.
 			service = null;
 			base.OnDisappearing();
 		}
@@ -72,8 +74,7 @@ namespace Zalvito
 
 		void Handle_Clicked(object sender, System.EventArgs e)
 		{
-			// There is no null check here, so this throws if the service could not be resolved or
-			// the page has already disappeared.
+			// There is no null check here, so this throws if the service could not be resolved.
 			service.PlayAsset("31.5hz_test_finish.wav");
 			service.SetVolume(1, 1);
 		}

@@ -111,7 +111,6 @@ namespace Zalvito
 
             BindingContext = this;
             mGaiaLink = new GaiaLink();
-            App.DeviceUpdateDataReceived += ParseReceivedUpdateData;
             // Shows the device's version field plus one, the same number that OnClickUpdate
             // compares against 2.
             Version = AppResources.CurFirmwareVersion + ": V" + (App.device.FirmwareVersion.version + 1) + ".0";
@@ -122,6 +121,8 @@ namespace Zalvito
             base.OnAppearing();
           
             App.IsUpdate = true;
+            // The update packets reach the page while it shows; OnDisappearing unsubscribes.
+            App.DeviceUpdateDataReceived += ParseReceivedUpdateData;
             // DeviceReady fires again when the headphones reconnect after the transfer;
             // OnDeviceReady then starts a new session, which resumes from the point the device
             // reports.
@@ -799,11 +800,11 @@ namespace Zalvito
                 }
 
 
-                // Last chunk when no more than the requested length remains. Example: 1000 bytes,
-                // offset 900, length 100 gives a last chunk; the 100 bytes are still copied, so an
-                // earlier end would read past the image.
+                // Last chunk when no more than the requested length remains, and then only what
+                // remains is copied. Example: 1000 bytes, offset 950, length 100 gives a last chunk
+                // of 50 bytes.
                 var lastPacket = (file.Length - startOffset) <= length;
-                var piecesOfdata = new byte[length];
+                var piecesOfdata = new byte[lastPacket ? file.Length - startOffset : length];
 
                 Utils.PutArrayField(file, startOffset, piecesOfdata, 0, piecesOfdata.Length, false);
 
@@ -876,7 +877,6 @@ namespace Zalvito
 
                         case ResumePoints.VALIDATION:
                             sendValidationDoneReq();
-                            sendStartDataReq();
                             break;
 
                         case ResumePoints.DATA_TRANSFER:
@@ -887,7 +887,9 @@ namespace Zalvito
                 }
                 else if (data[0] == OpCodes.UPDATE_START_ERROR_APP_NOT_READY && mStartAttempts < START_ATTEMPTS_MAX)
                 {
+                    // The start is asked for again, at most START_ATTEMPTS_MAX times.
                     mStartAttempts++;
+                    SendStartReq();
                 }
                 else
                 {

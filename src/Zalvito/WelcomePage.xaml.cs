@@ -148,7 +148,7 @@ namespace Zalvito
 
 			canvas.Clear();
 
-			SKPaint paint = new SKPaint
+			using SKPaint paint = new SKPaint
 			{
 				Color = SKColor.Parse("#000000"),
 				Style = SKPaintStyle.StrokeAndFill,
@@ -166,7 +166,7 @@ namespace Zalvito
 
 			if (angele < 360)
 			{
-				var path = new SKPath();
+				using var path = new SKPath();
 				path.MoveTo(width, height);
 				var point = new SKPoint(width, height);
 				var rect = new SKRect(width - radius, height - radius, width + radius, height + radius);
@@ -199,7 +199,7 @@ namespace Zalvito
 			string path1 = "M 126.7,69.67 H 109.45 A 1.48,1.48,0,0,0,108,71.15 V 88.46 a 25.72,25.72,0,0,1 -51.45,0 V 71.16 A 1.48,1.48,0,0,0,55,69.67 H 37.76 a 1.48,1.48,0,0,0 -1.48,1.48 v 17.3 a 46,46,0,1,0,91.93,0 l 0 -17.31 A 1.48,1.48,0,0,0,126.7,69.67 Z";
 			string path2 = "M 185.42,52.43 H 179 a 1.48 , 1.48,0,0,0 -1.48,1.48 V 71.21 A 1.48,1.48,0,0,0,179,72.69 l 5.53,0 a 20.73,20.73,0,1,1 -20.74, 20.74 c 0 -.06 -.14 -47.45 -.14 -47.45 A 45.95,45.95,0,0,0,81.81,17.23,45.95,45.95,0,0,0,0,46 V 71.11 a 1.48,1.48,0,0,0,1.48,1.48 H 18.76 a 1.48,1.48,0,0,0,1.48 -1.48 V 46 a 25.72,25.72,0,1,1,51.45,0 V 71.11 a 1.48,1.48,0,0,0,1.48,1.48 H 90.47 a 1.48,1.48,0,0,0,1.48 -1.48 l 0 -25.14 a 25.72,25.72,0,1,1,51.45,0 s .12,47.15 .12,47.44 a 41,41,0,1,0,41.92 -41 Z";
 
-			var path = SKPath.ParseSvgPathData(path1 + path2);
+			using var path = SKPath.ParseSvgPathData(path1 + path2);
 
 			var density = (float)DeviceDisplay.ScreenMetrics.Density;
 
@@ -217,7 +217,7 @@ namespace Zalvito
 		SKBitmap ChangeSKBitmapColor(SKBitmap template, SKColor sKColor)
         {
 
-			SKBitmap result = template.Copy(SKColorType.Rgb888x);
+			SKBitmap result = template.Copy(SKColorType.Rgba8888);
 
 			for (int x = 0; x < result.Width; x++)
 			{

@@ -60,9 +60,17 @@ namespace Android.App
             Finish();
         }
 
+        /// <summary>The activity is finishing; its OnDestroy follows once the current call returns.</summary>
+        protected internal virtual void OnDestroy()
+        {
+        }
+
         public void Finish()
         {
+            if (IsFinishing)
+                return;
             IsFinishing = true;
+            Host.Post(OnDestroy);
         }
 
         /// <summary>Landscape or Portrait turns the screen and lays the shown page out again.</summary>

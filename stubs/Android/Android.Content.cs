@@ -62,6 +62,12 @@ namespace Android.Content
             return null;
         }
 
+        public void UnregisterReceiver(BroadcastReceiver receiver)
+        {
+            lock (receivers)
+                receivers.RemoveAll(r => r.Receiver == receiver);
+        }
+
         /// <summary>Delivers the intent to each receiver whose filter has its action, on the main thread.</summary>
         internal static void Broadcast(Intent intent)
         {
@@ -259,5 +265,10 @@ namespace Android.Content.Res
         public Java.IO.FileDescriptor FileDescriptor { get; }
         public long StartOffset { get; }
         public long Length { get; }
+
+        /// <summary>The stand-in holds a path, not an open descriptor, so nothing is left to free.</summary>
+        public void Close()
+        {
+        }
     }
 }

@@ -52,6 +52,17 @@ namespace Android.Media
             return AudioFocusRequest.Granted;
         }
 
+        /// <summary>Gives focus back if this listener (null: this manager's own client) holds it.</summary>
+        public AudioFocusRequest AbandonAudioFocus(IOnAudioFocusChangeListener l)
+        {
+            lock (this)
+            {
+                if (focusOwner == ((object)l ?? this))
+                    focusOwner = null;
+            }
+            return AudioFocusRequest.Granted;
+        }
+
         public int GetStreamMaxVolume(Stream streamType)
         {
             return 15;
@@ -80,6 +91,7 @@ namespace Android.Media
             Paused,
             Stopped,
             Completed,
+            End,
         }
 
         State state = State.Idle;
@@ -202,6 +214,13 @@ namespace Android.Media
             Require(State.Prepared, State.Started, State.Paused, State.Stopped, State.Completed);
             Halt();
             state = State.Stopped;
+        }
+
+        /// <summary>Frees the player; it takes no further calls.</summary>
+        public void Release()
+        {
+            Halt();
+            state = State.End;
         }
 
         public void SeekTo(int msec)

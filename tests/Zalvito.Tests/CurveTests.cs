@@ -122,8 +122,11 @@ namespace Zalvito.Tests
                     string ear = WaitForTone(phone, hz).Ear;
                     if (hz == "500")
                     {
-                        // The Info page covers the test; back on the test page the band's tone plays on.
-                        Assert.StartsWith("== CurveTestInfoPage\n", phone.Do("tap eq_test_info.png"));
+                        // The Info page covers the test; the band's tone plays on behind it and
+                        // back on the test page.
+                        string info = phone.Do("tap eq_test_info.png");
+                        Assert.StartsWith("== CurveTestInfoPage\n", info);
+                        Assert.Contains("sound: " + ear + "_500hz.wav", info);
                         Assert.StartsWith("== CurveTestPage\n", phone.Do("back"));
                         ear = WaitForTone(phone, hz).Ear;
                     }

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using Xunit;
 using Zalvito.Data;
 
@@ -73,6 +75,24 @@ namespace Zalvito.Tests
             Assert.Equal(check, frame[9]);
             Assert.Equal(new byte[] { 0xFF, 0x01, 0x00, 0x00, 0x00, 0x0A, 0x06, 0x40 }, Gaia.Frame(Gaia.VENDOR_CSR, Gaia.COMMAND_VM_UPGRADE_CONNECT));
             Assert.Null(Gaia.Frame(Gaia.VENDOR_CSR, Gaia.COMMAND_VM_UPGRADE_DATA, new byte[Gaia.MAX_PAYLOAD + 1]));
+        }
+
+        [Fact]
+        public void UpdateReadsAreSplitIntoWholePacketsAcrossReadsAndPastStrayBytes()
+        {
+            Zalvito.Droid.Bluetooth.Init(new Android.App.Activity());
+            var bluetooth = new Zalvito.Droid.Bluetooth { CurDevice = Android.Bluetooth.BluetoothAdapter.DefaultAdapter.GetRemoteDevice("00:0D:18:3A:67:02") };
+            var packets = new List<byte[]>();
+            bluetooth.DeviceDataReceived += (s, e) => packets.Add(e.Data);
+            MethodInfo scanStream = typeof(Zalvito.Droid.Bluetooth).GetMethod("scanStream", BindingFlags.Instance | BindingFlags.NonPublic);
+            byte[] ack = { 0xFF, 0x01, 0x00, 0x01, 0x00, 0x0A, 0x86, 0x42, 0x00 };
+            byte[] notification = { 0xFF, 0x01, 0x00, 0x05, 0x00, 0x0A, 0x40, 0x03, 0x12, 0x02, 0x00, 0x01, 0x00 };
+
+            // A stray byte, the ack and the head of the notification in one read, its rest in the next.
+            byte[] first = new byte[] { 0x00 }.Concat(ack).Concat(notification.Take(6)).ToArray();
+            scanStream.Invoke(bluetooth, new object[] { first, first.Length });
+            scanStream.Invoke(bluetooth, new object[] { notification.Skip(6).ToArray(), notification.Length - 6 });
+            Assert.Equal(new[] { ack, notification }, packets);
         }
 
         [Fact]

@@ -584,7 +584,8 @@ namespace Zalvito.Data
                     System.Console.WriteLine("recevied msg: factory reset ok");
                     break;
                 case Command.ReadFirmwareVersion:
-                    if (result.length >= 7)
+                    // The seven version bytes start at result.offset + 2.
+                    if (result.length >= 2 + 7)
                     {
                         FirmwareVersionData firmwareVersionData = CommandSerializer.ParseFirmwareVersionData(data, result.offset + 2);
                         device.FirmwareVersion = firmwareVersionData;

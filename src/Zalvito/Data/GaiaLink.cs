@@ -67,7 +67,11 @@ namespace Zalvito.Data
         private async System.Threading.Tasks.Task SendCommandData(byte[] data, int commandId)
         {
             Console.WriteLine("send command 0x" + Gaia.Hexw(commandId));
-            App.bluetooth.SendDataToDevice(data);
+            // A frame that could not be written is reported like one that could not be built.
+            if (!App.bluetooth.SendDataToDevice(data))
+            {
+                MessagingCenter.Send(this, Message.ERROR.ToString());
+            }
             // The 50 ms delay only postpones when this task completes.
             await System.Threading.Tasks.Task.Delay(50);
         }

@@ -78,6 +78,7 @@ namespace Zalvito.Droid
                 // The offset and length are needed because the descriptor covers the whole package
                 // file, not just this asset.
                 _mediaPlayer.SetDataSource(afd.FileDescriptor, afd.StartOffset, afd.Length);
+                afd.Close();
             }
             else//自定义音乐目录
             {
@@ -121,9 +122,11 @@ namespace Zalvito.Droid
             if (_mediaPlayer != null)
             {
                 _mediaPlayer?.Stop();
+                _mediaPlayer.Release();
                 // After this, Play() does nothing until a new file is played.
                 _mediaPlayer = null;
             }
+            audioManager.AbandonAudioFocus(myAudioFocusChangeListener);
         }
 
         public void SeekTo(int msec)

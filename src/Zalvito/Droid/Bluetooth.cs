@@ -54,8 +54,8 @@ namespace Zalvito.Droid
         private int expected = Gaia.MAX_PAYLOAD;
         private int flags = 0;
         /// <summary>
-        /// Start in the current read buffer of the next packet to copy out; reset on every call to
-        /// scanStream.
+        /// Bytes of the current read handed on as packets so far, for the log; reset on every call
+        /// to scanStream.
         /// </summary>
         private int lastPacketIndex;
 
@@ -134,8 +134,8 @@ namespace Zalvito.Droid
         }
 
         /// <summary>
-        /// Runs on a worker thread from OnDeviceBonded. Old streams are closed first so a reconnect
-        /// never keeps the previous socket's streams.
+        /// Runs on a worker thread from OnDeviceBonded. Old streams and the old socket are closed
+        /// first so a reconnect never keeps the previous socket or its streams.
         /// </summary>
         public void connect()
         {
@@ -149,6 +149,10 @@ namespace Zalvito.Droid
                 outputStream.Close();
                 outputStream = null;
             }
+            if (socket != null)
+            {
+                socket.Close();
+            }
             socket = CurDevice.CreateInsecureRfcommSocketToServiceRecord(
                 UUID.FromString("00001101-0000-1000-8000-00805F9B34FB"));
 
@@ -159,6 +163,7 @@ namespace Zalvito.Droid
             catch
             {
                 System.Console.WriteLine("bluetooth socket connect fail");
+                socket.Close();
                 DeviceConnectFailed?.Invoke(this,
                     new BluetoothDeviceEventArgs(CurDevice.Address));
                 isConnected = false;
@@ -235,7 +240,11 @@ namespace Zalvito.Droid
                     }
                     else
                     {
+                        // The other end closed the link.
                         Console.Write("bluetooth receiving error, bytes=" + bytes);
+                        isConnected = false;
+                        DeviceDisconnected?.Invoke(this,
+                            new BluetoothDeviceEventArgs(CurDevice.Address));
                         return;
                     }
                 }
@@ -280,11 +289,11 @@ namespace Zalvito.Droid
                     packet_length++;
                     if (packet_length == expected)//报文 已经妥妥的 解析吧
                     {
-                        // The copy is taken from the current read buffer starting at
-                        // lastPacketIndex, not from the packet buffer.
-                        WriteLineWithTime("bluetooth recv data: length=" + packet_length.ToString() + ", content=" + ToHexString(buffer, lastPacketIndex, packet_length, " "));
+                        // The copy is taken from the packet buffer, which holds the whole packet
+                        // even when it began in an earlier read.
+                        WriteLineWithTime("bluetooth recv data: length=" + packet_length.ToString() + ", content=" + ToHexString(packet, 0, packet_length, " "));
                         byte[] data = new byte[packet_length];
-                        System.Array.Copy(buffer, lastPacketIndex, data, 0, packet_length);
+                        System.Array.Copy(packet, 0, data, 0, packet_length);
                         lastPacketIndex += packet_length;
                         System.Console.WriteLine("lastPacketIndex " + lastPacketIndex.ToString());
                         var handler = DeviceDataReceived;
@@ -298,6 +307,7 @@ namespace Zalvito.Droid
                 }
                 else if (buffer[i] == 0xff)
                 {
+                    packet[0] = buffer[i];
                     packet_length = 1;
                 }
             }
@@ -338,7 +348,11 @@ namespace Zalvito.Droid
                     }
                     else
                     {
+                        // The other end closed the link.
                         Console.Write("bluetooth receiving error, bytes=" + bytes);
+                        isConnected = false;
+                        DeviceDisconnected?.Invoke(this,
+                            new BluetoothDeviceEventArgs(CurDevice.Address));
                         return;
                     }
                 }

@@ -14,6 +14,8 @@ namespace Zalvito.Droid
     [Activity(Label = "Zalvito", Icon = "@mipmap/icon", Theme = "@style/MainTheme", ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation)]
     public class MainActivity : Xamarin.Forms.Platform.Android.FormsAppCompatActivity, Zalvito.Libs.IActivityUtil
 	{
+        private BluetoothStateReceiver receiver;
+
 		protected override void OnCreate(Bundle savedInstanceState)
 		{
             RequestedOrientation = ScreenOrientation.Portrait;
@@ -41,11 +43,17 @@ namespace Zalvito.Droid
 
             // This is registered after LoadApplication because MessagingCenter only reaches
             // subscribers that already exist, so the app's pages need to be set up first. The
-            // action strings are the BluetoothAdapter broadcast constants.
-            BluetoothStateReceiver receiver = new BluetoothStateReceiver(this);
+            // action strings are the BluetoothAdapter broadcast constants. OnDestroy unregisters it.
+            receiver = new BluetoothStateReceiver(this);
             IntentFilter filter = new IntentFilter("android.bluetooth.adapter.action.CONNECTION_STATE_CHANGED");
             filter.AddAction("android.bluetooth.adapter.action.STATE_CHANGED");
             RegisterReceiver(receiver, filter);
+        }
+
+        protected override void OnDestroy()
+        {
+            UnregisterReceiver(receiver);
+            base.OnDestroy();
         }
 
         protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)

@@ -9,8 +9,16 @@ namespace Zalvito.Droid
         public static void SetAudioIsFocus(bool isActive)
         {
             AudioManager manager = (AudioManager)Xamarin.Forms.Forms.Context.GetSystemService(Context.AudioService);
-            // With a null listener, later focus changes are not reported to the app.
-            AudioFocusRequest focusResult = manager.RequestAudioFocus(null, Stream.Music, AudioFocus.Gain);
+            // With a null listener, later focus changes are not reported to the app. False gives
+            // back the focus taken that way.
+            if (isActive)
+            {
+                AudioFocusRequest focusResult = manager.RequestAudioFocus(null, Stream.Music, AudioFocus.Gain);
+            }
+            else
+            {
+                manager.AbandonAudioFocus(null);
+            }
         }
 
         public static void SetAudioMaxVolume()

@@ -36,9 +36,9 @@ namespace Net.Galvonix.UI
 
         protected override void OnAttached()
         {
-            // Only the first attached effect is read. An element with no effects gives null and
-            // nothing is drawn.
-            var _tr = (BackgroundEffect)Element.Effects.FirstOrDefault();
+            // The first BackgroundEffect among the element's effects is read. An element without
+            // one gives null and nothing is drawn.
+            var _tr = Element.Effects.OfType<BackgroundEffect>().FirstOrDefault();
             if (_tr == null)
                 return;
 
