@@ -279,7 +279,7 @@ namespace Zalvito
 
                 setResumePoint(ResumePoints.VALIDATION);
 
-                sendValidationDoneReq();
+                SendValidationDoneReq();
             }
             else if (hasToDisconnect)
             {
@@ -834,7 +834,7 @@ namespace Zalvito
             var payload = new byte[data.Length + 1];
             // The first payload byte tells the device whether more data follows.
             payload[0] = lastPacket ? OpCodes.UPDATE_DATA_LAST_PACKET : OpCodes.UPDATE_DATA_NOT_LAST_PACKET;
-            Utils.putArrayField(data, 0, payload, 1, data.Length, false);
+            Utils.PutArrayField(data, 0, payload, 1, data.Length, false);
 
             VMUPacket pk = new VMUPacket(OpCodes.UPDATE_DATA, payload.Length, payload);
 
@@ -876,7 +876,7 @@ namespace Zalvito
                             break;
 
                         case ResumePoints.VALIDATION:
-                            sendValidationDoneReq();
+                            SendValidationDoneReq();
                             break;
 
                         case ResumePoints.DATA_TRANSFER:
@@ -951,14 +951,6 @@ namespace Zalvito
             var the_data = pk.getBytes();
             mGaiaLink.SendCommand(Gaia.VENDOR_CSR, Gaia.COMMAND_VM_UPGRADE_CONTROL, the_data);
             System.Console.WriteLine("send UPDATE_IN_PROGRESS_RES: " + Utils.GetStringFromBytes(the_data));
-        }
-
-        private void sendValidationDoneReq()
-        {
-            VMUPacket pk = new VMUPacket(OpCodes.UPDATE_IS_VALIDATION_DONE_REQ, 0x00, null);
-            var data = pk.getBytes();
-            mGaiaLink.SendCommand(Gaia.VENDOR_CSR, Gaia.COMMAND_VM_UPGRADE_CONTROL, data);
-            System.Console.WriteLine("send UPDATE_IS_VALIDATION_DONE_REQ: " + Utils.GetStringFromBytes(data));
         }
 
         private void sendStartDataReq()

@@ -51,37 +51,6 @@ namespace Zalvito.Data
             return returnValue;
         }
         /**
-		 * Put a subarray into another array
-		 * @param source
-		 * 		the source array
-		 * @param sourceOffset
-		 * 		read position in the array
-		 * @param target
-		 * 		the target array
-		 * @param targetOffset
-		 * 		write position in the array
-		 * @param length
-		 * 		how many bytes to copy
-		 * @param reverse
-		 * 		whether the array is in reverse order
-		 */
-        public static void putArrayField(byte[] source, int sourceOffset, byte[] target, int targetOffset, int length, bool reverse)
-        {
-            if (reverse)
-            {
-                // Copies the source range backwards, so {1, 2, 3} becomes {3, 2, 1} in the target.
-                int pos = sourceOffset + length - 1;
-                for (int i = targetOffset; i < targetOffset + length; i++)
-                {
-                    target[i] = source[pos];
-                    pos--;
-                }
-            }
-            else
-                System.Array.Copy(source, sourceOffset, target, targetOffset, length);
-        }
-
-        /**
 		 * Convert an array in a string
 		 * @param value
 		 * 		the array to convert
