@@ -103,7 +103,7 @@ namespace Zalvito
                 }
                 else //更新界面时
                 {
-                    if (e.Data != null && e.Data.Length > 0 && e.Data[0] == 0xff)
+                    if (e.Data != null && e.Data.Length > 0 && e.Data[0] == Gaia.SOF)
                     {
                         DeviceUpdateDataReceived?.Invoke(sender, e.Data);
                     }

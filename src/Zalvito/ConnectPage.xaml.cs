@@ -273,21 +273,21 @@ namespace Zalvito {
         }
 
         /// <summary>
-        /// Only code 1 triggers a scan; ScanBLEDevice requests Location, so this handler resumes
-        /// that scan once permission is granted.
+        /// Only the Location request triggers a scan; ScanBLEDevice requests it, so this handler
+        /// resumes that scan once permission is granted.
         /// </summary>
         private void OnPermissionGranted(object sender, int e) {
-            if (e == 1) {
+            if (e == (int)CrossPermission.Location) {
                 App.bluetooth.SearchForDevices();
             }
         }
 
         /// <summary>
-        /// Rejection of code 1 offers to open system settings, since the scan cannot start without
-        /// it.
+        /// Rejection of the Location request offers to open system settings, since the scan cannot
+        /// start without it.
         /// </summary>
         private async void OnPermissionRejected(object sender, int e) {
-            if (e == 1) {
+            if (e == (int)CrossPermission.Location) {
                 var ok = await DisplayAlert(AppResources.BtNotEnable, AppResources.NeedPermissionTip, AppResources.Settings, AppResources.Cancel);
                 if (ok) {
                     PermissionManager.ShowSettings();

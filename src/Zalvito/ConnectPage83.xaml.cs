@@ -282,15 +282,15 @@ namespace Zalvito
 
 		void OnPermissionGranted (object sender, int e)
 		{
-			// Only request code 1 restarts the search; other codes are ignored.
-			if (e == 1) {
+			// Only the Location request restarts the search; other codes are ignored.
+			if (e == (int)CrossPermission.Location) {
 				App.bluetooth.SearchForDevices ();
 			}
 		}
 
 		async void OnPermissionRejected (object sender, int e)
 		{
-			if (e == 1) {
+			if (e == (int)CrossPermission.Location) {
 				var r = await DisplayAlert (AppResources.BtNotEnable, AppResources.NeedPermissionTip, AppResources.Settings, AppResources.Cancel);
 				if (r) {
 					PermissionManager.ShowSettings ();

@@ -110,7 +110,7 @@ namespace Zalvito
 
             // Both disconnect messages end in the same cleanup. This one first drops the link, but
             // only if a device is still connected.
-            MessagingCenter.Subscribe<IActivityUtil>(this, "BluetoothDisConnected", (sender) => 
+            MessagingCenter.Subscribe<IActivityUtil>(this, App.BluetoothDisConnected, (sender) => 
             {
                 if (App.bluetooth != null && App.bluetooth.IsDeviceConnected())
                 {
@@ -122,7 +122,7 @@ namespace Zalvito
 
             // This one calls DisconnectDevice whenever the bluetooth object exists, without
             // checking for a connection first.
-            MessagingCenter.Subscribe<Bluetooth.IBluetooth>(this, "BluetoothDisConnected", (sender) =>
+            MessagingCenter.Subscribe<Bluetooth.IBluetooth>(this, App.BluetoothDisConnected, (sender) =>
             {
                 if (App.bluetooth != null)
                 {
@@ -144,8 +144,8 @@ namespace Zalvito
             {
                 MessagingCenter.Unsubscribe<MainPageTwo>(this, MainPageTwo.ClickPersionalEQ);
                 App.bluetooth.DeviceDisconnected -= OnDeviceDisconnected;
-                MessagingCenter.Unsubscribe<IActivityUtil>(this, "BluetoothDisConnected");
-                MessagingCenter.Unsubscribe<Bluetooth.IBluetooth>(this, "BluetoothDisConnected");
+                MessagingCenter.Unsubscribe<IActivityUtil>(this, App.BluetoothDisConnected);
+                MessagingCenter.Unsubscribe<Bluetooth.IBluetooth>(this, App.BluetoothDisConnected);
             }
         }
 

@@ -112,9 +112,9 @@ namespace Zalvito
         {
             get
             {
-                // Language 1 gets 14, every other language gets 12. This is re-raised on language
+                // Chinese gets 14, every other language gets 12. This is re-raised on language
                 // change together with the layout height.
-                return AppResources.AppLanguage == 1 ? 14 : 12;
+                return AppResources.AppLanguage == DefaultLanguage.CHINA ? 14 : 12;
             }
         }
 
@@ -230,7 +230,7 @@ namespace Zalvito
             // There are two "BluetoothDisConnected" subscriptions, told apart by sender type. This
             // one does nothing while App.IsStartUpdating is set, and it only disconnects if the
             // device still reports connected.
-            MessagingCenter.Subscribe<Libs.IActivityUtil>(this, "BluetoothDisConnected", (sender) =>
+            MessagingCenter.Subscribe<Libs.IActivityUtil>(this, App.BluetoothDisConnected, (sender) =>
             {
                 if (!App.IsStartUpdating)
                 {
@@ -245,7 +245,7 @@ namespace Zalvito
 
             // Unlike the IActivityUtil subscription, this one also runs during a firmware update.
             // It always calls DisconnectDevice when App.bluetooth exists.
-            MessagingCenter.Subscribe<Bluetooth.IBluetooth>(this, "BluetoothDisConnected", (sender) =>
+            MessagingCenter.Subscribe<Bluetooth.IBluetooth>(this, App.BluetoothDisConnected, (sender) =>
             {
                 if (App.bluetooth != null)
                 {
@@ -278,7 +278,7 @@ namespace Zalvito
 
             // Status data can arrive off the UI thread. UpdateSettings sets bound properties and
             // image visibility from the reply just parsed, so it is marshalled to the main thread.
-            MessagingCenter.Subscribe<App>(this, "ReceivedStatusDataComplete", (sender) =>
+            MessagingCenter.Subscribe<App>(this, App.ReceivedStatusDataComplete, (sender) =>
             {
                 Device.BeginInvokeOnMainThread(() =>
                 {
@@ -297,10 +297,10 @@ namespace Zalvito
             if (Parent == null)
             {
                 App.bluetooth.DeviceDisconnected -= OnDeviceDisconnected;
-                MessagingCenter.Unsubscribe<Libs.IActivityUtil>(this, "BluetoothDisConnected");
-                MessagingCenter.Unsubscribe<Bluetooth.IBluetooth>(this, "BluetoothDisConnected");
+                MessagingCenter.Unsubscribe<Libs.IActivityUtil>(this, App.BluetoothDisConnected);
+                MessagingCenter.Unsubscribe<Bluetooth.IBluetooth>(this, App.BluetoothDisConnected);
                 MessagingCenter.Unsubscribe<SelectLanguagePage>(this, SelectLanguagePage.LanguageChanged);
-                MessagingCenter.Unsubscribe<App>(this, "ReceivedStatusDataComplete");
+                MessagingCenter.Unsubscribe<App>(this, App.ReceivedStatusDataComplete);
             }
         }
 
@@ -362,21 +362,21 @@ namespace Zalvito
         }
 
         /// <summary>
-        /// Picks the height of the auto-off/auto-start row per language. Language 1 gives 100, 0 or
-        /// 2 give 114, 3 gives 96, and any other value gives 140.
+        /// Picks the height of the auto-off/auto-start row per language. Chinese gives 100, English
+        /// or Japanese give 114, Traditional Chinese gives 96, and any other value gives 140.
         /// </summary>
         private void ChangeModeLayoutSize()
         {
 
-            if (AppResources.AppLanguage == 1)
+            if (AppResources.AppLanguage == DefaultLanguage.CHINA)
             {
                 ModeLayoutHeight = 100;
             }
-            else if (AppResources.AppLanguage == 0 || AppResources.AppLanguage == 2)
+            else if (AppResources.AppLanguage == DefaultLanguage.ENGLISH || AppResources.AppLanguage == DefaultLanguage.JAPANESE)
             {
                 ModeLayoutHeight = 114;
             }
-            else if (AppResources.AppLanguage == 3)
+            else if (AppResources.AppLanguage == AppLanguage.zh_TW)
             {
                 ModeLayoutHeight = 96;
             }

@@ -193,7 +193,7 @@ namespace Zalvito
                 OnPropertyChanged("AncModeItemWidth");
             });
 
-            MessagingCenter.Subscribe<App>(this, "ReceivedStatusDataComplete", (sender) =>
+            MessagingCenter.Subscribe<App>(this, App.ReceivedStatusDataComplete, (sender) =>
             {
                 // Subscribers run on the sending thread. The setter changes bound properties, so
                 // the UI update is moved to the main thread.

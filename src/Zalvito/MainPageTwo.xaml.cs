@@ -5,6 +5,7 @@ using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using Zalvito.Data;
 
 namespace Zalvito
 {
@@ -106,7 +107,7 @@ namespace Zalvito
                    canvasView.InvalidateSurface (); 
                }); 
 			//这个订阅是为了接收收到数据之后进行的操作（刷新页面数据）
-			MessagingCenter.Subscribe<App>(this, "ReceivedStatusDataComplete" , sender => 
+			MessagingCenter.Subscribe<App>(this, App.ReceivedStatusDataComplete , sender => 
             {
 				// Status messages may arrive off the UI thread. Canvas and binding updates are
 				// marshalled to the main thread.
@@ -123,7 +124,7 @@ namespace Zalvito
 			// 0..5.
 			selectedPosition = App.device.CurEqIndex;
 			lastSelectedPosition = selectedPosition;
-			IsShowEQBtn = selectedPosition == 4 ? true : false;
+			IsShowEQBtn = selectedPosition == MyDevice.CUSTOM_INDEX;
 			canvasView.InvalidateSurface();
 		}
 		protected void OnCanvasViewPaint(object sender, SKPaintSurfaceEventArgs args)
@@ -403,9 +404,9 @@ namespace Zalvito
                 lastSelectedPosition = selectedPosition;
 				App.deviceController.WriteEqMode (App.device.CurEqIndex); 
 			}
-			// Index 4 is EqModeCustom in eqModes, and the personal-settings button shows only for
-			// it. This must change if the list order changes.
-			IsShowEQBtn = selectedPosition == 4 ? true : false;
+			// eqModes is in the order of the device's modes, so CUSTOM_INDEX is EqModeCustom here
+			// too, and the personal-settings button shows only for it.
+			IsShowEQBtn = selectedPosition == MyDevice.CUSTOM_INDEX;
 		}
 		/// <summary>
 		/// Converts to pixel.

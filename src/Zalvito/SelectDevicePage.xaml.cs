@@ -33,7 +33,7 @@ namespace Zalvito
             // property.
             BindingContext = this;
 
-            MessagingCenter.Subscribe<DeviceContentPage>(this, "DeviceContentPageChange", (sender) =>
+            MessagingCenter.Subscribe<DeviceContentPage>(this, DeviceContentPage.DEVICE_CONTENT_PAGE_CHANGED, (sender) =>
             {
                 // Advances between positions 0 and 1 only and wraps around, so 0 becomes 1 and 1
                 // becomes 0.

@@ -45,9 +45,9 @@ namespace Zalvito
         }
 
         void InitLanguage() {
-            // An AppLanguage of 2 shows the Chinese labels and any other value shows the Japanese
-            // ones. These two labels are set in code instead of being bound to AppResources.
-            if (AppResources.AppLanguage == 2)
+            // Japanese shows the Chinese labels and any other language shows the Japanese ones.
+            // These two labels are set in code instead of being bound to AppResources.
+            if (AppResources.AppLanguage == DefaultLanguage.JAPANESE)
             {
                 this.selectLabel.Text = "切换语言";
                 this.languageLabel.Text = "中文";
@@ -177,12 +177,12 @@ namespace Zalvito
 
         void OnClickSwitchLanguage(object sender, System.EventArgs e)
         {
-            // A nonzero AppLanguage becomes 0 and 0 becomes 1.
-            int language_code = 0;
-            if (AppResources.AppLanguage != 0) {
-                language_code = 0;
+            // Any language but English becomes English, and English becomes Chinese.
+            int language_code = DefaultLanguage.ENGLISH;
+            if (AppResources.AppLanguage != DefaultLanguage.ENGLISH) {
+                language_code = DefaultLanguage.ENGLISH;
             } else {
-                language_code = 1;
+                language_code = DefaultLanguage.CHINA;
             }
             AppResources.AppLanguage = language_code;
 
@@ -208,14 +208,15 @@ namespace Zalvito
 
         void OnClickSwitchLanguageJa(object sender, System.EventArgs e)
         {
-            // This toggles between 2 and 1. Any other current value, such as 0, becomes 2.
-            AppResources.AppLanguage = AppResources.AppLanguage == 2 ? 1 : 2;
-            if (AppResources.AppLanguage == 2)
+            // This toggles between Japanese and Chinese. Any other language, such as English,
+            // becomes Japanese.
+            AppResources.AppLanguage = AppResources.AppLanguage == DefaultLanguage.JAPANESE ? DefaultLanguage.CHINA : DefaultLanguage.JAPANESE;
+            if (AppResources.AppLanguage == DefaultLanguage.JAPANESE)
             {
                 this.selectLabel.Text = "切换语言";
                 this.languageLabel.Text = "中文";
             }
-            else if (AppResources.AppLanguage == 1) {
+            else if (AppResources.AppLanguage == DefaultLanguage.CHINA) {
                 this.selectLabel.Text = "言語選択";
                 this.languageLabel.Text = "日本語";
             }

@@ -235,7 +235,7 @@ namespace Zalvito
 
                 // Notification event: the payload starts with the event id and is checked in
                 // HandleEvent.
-                case 0x4003:
+                case Gaia.COMMAND_EVENT_NOTIFICATION:
                     System.Console.WriteLine("Received \"Notification\" packet.");
                     HandleEvent(payload);
                     break;
@@ -299,7 +299,7 @@ namespace Zalvito
         {
             // Only VMU upgrade events are handled; the event id byte is stripped before the rest
             // is parsed as a VMU packet.
-            if (payload[0] == 0x12)
+            if (payload[0] == (byte)Gaia.EventId.VMU_PACKET)
             {
                 var vmuPayload = new byte[payload.Length - 1];
                 Array.Copy(payload, 1, vmuPayload, 0, payload.Length - 1); 
@@ -488,7 +488,7 @@ namespace Zalvito
         /// </summary>
         private void DoUpdate()
         {
-            mGaiaLink.SendCommand(Gaia.VENDOR_CSR, 0x4001, new byte[] { 0x12 });
+            mGaiaLink.SendCommand(Gaia.VENDOR_CSR, Gaia.COMMAND_REGISTER_NOTIFICATION, new byte[] { (byte)Gaia.EventId.VMU_PACKET });
             SendSyncReq();;
         }
 
@@ -916,7 +916,7 @@ namespace Zalvito
         {
             // Unregisters the VMU event (0x12) registered in DoUpdate, then closes the upgrade
             // connection.
-            mGaiaLink.SendCommand(Gaia.VENDOR_CSR, 0x4002, new byte[] { 0x12 });
+            mGaiaLink.SendCommand(Gaia.VENDOR_CSR, Gaia.COMMAND_CANCEL_NOTIFICATION, new byte[] { (byte)Gaia.EventId.VMU_PACKET });
             mGaiaLink.SendCommand(Gaia.VENDOR_CSR, Gaia.COMMAND_VM_UPGRADE_DISCONNECT);
 
             Device.BeginInvokeOnMainThread(() =>
@@ -945,7 +945,7 @@ namespace Zalvito
         private void sendInProgressRes()
         {
             byte[] data = new byte[1];
-            data[0] = 0;
+            data[0] = OpCodes.UPDATE_IN_PROGRESS_CONTINUE;
             VMUPacket pk = new VMUPacket(OpCodes.UPDATE_IN_PROGRESS_RES, 1, data);
 
             var the_data = pk.getBytes();

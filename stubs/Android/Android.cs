@@ -68,6 +68,7 @@ namespace Android.OS
 
     public enum BuildVersionCodes
     {
+        M = 23,
         P = 28,
     }
 

@@ -57,7 +57,7 @@ namespace ZalleNor.Permissions
         public static bool CheckPermission(CrossPermission type)
         {
             // Below API 23, permissions are granted at install, so report granted without asking.
-            if ((int)Build.VERSION.SdkInt < 23)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.M)
             {
                 return true;
             }

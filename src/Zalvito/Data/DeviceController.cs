@@ -360,7 +360,7 @@ namespace Zalvito.Data
             EqMode mode = device.EqModeList[modeIndex];
             // Always reads five nodes, with a 100 ms gap between requests so the device can answer
             // each one.
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < MyDevice.MAX_EQ_NODE_COUNT; i++)
             {
                 Node node = mode.listNodes[i];
                 byte[] readData = CommandSerializer.ReadNode(mode.id, node.id);
@@ -372,7 +372,7 @@ namespace Zalvito.Data
         public async System.Threading.Tasks.Task WriteEqMode(int modeIndex)
         {
             EqMode mode = device.EqModeList[modeIndex];
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < MyDevice.MAX_EQ_NODE_COUNT; i++)
             {
                 Node node = mode.listNodes[i];
                 byte[] writeData = CommandSerializer.WriteNode(mode.id, node.id, node.freq,
@@ -642,7 +642,7 @@ namespace Zalvito.Data
         {
             if (device.CurEqIndex != MyDevice.CUSTOM_INDEX)
             {
-                for (int nodeIndex = 0; nodeIndex < 5; nodeIndex++)
+                for (int nodeIndex = 0; nodeIndex < MyDevice.MAX_EQ_NODE_COUNT; nodeIndex++)
                 {
                     string values = Preferences.Get(NodePrefix + nodeIndex, "");
                     if (!string.IsNullOrWhiteSpace(values))
@@ -664,7 +664,7 @@ namespace Zalvito.Data
             else
             {
                 EqMode curMode = device.EqModeList[device.CurEqIndex];
-                for (int nodeIndex = 0; nodeIndex < 5; nodeIndex++)
+                for (int nodeIndex = 0; nodeIndex < MyDevice.MAX_EQ_NODE_COUNT; nodeIndex++)
                 {
                     Node node = curMode.listNodes[nodeIndex];
                     Preferences.Set(NodePrefix + nodeIndex, string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", node.freq, node.gain, node.q));

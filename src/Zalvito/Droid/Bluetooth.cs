@@ -45,7 +45,7 @@ namespace Zalvito.Droid
         /// Reassembly buffer for one framed packet during updates; 270 bytes is the hard cap on the
         /// bytes kept per packet.
         /// </summary>
-        private byte[] packet = new byte[270];
+        private byte[] packet = new byte[Gaia.MAX_PACKET];
         private int packet_length = 0;
         /// <summary>
         /// Expected packet length; it stays at MAX_PAYLOAD until the length byte of the current
@@ -272,7 +272,7 @@ namespace Zalvito.Droid
             {
                 // packet_length of zero means no packet is open; a byte is only stored while the
                 // count is below 270.
-                if (packet_length > 0 && packet_length < 270)//开始记录并判断 预期长度
+                if (packet_length > 0 && packet_length < Gaia.MAX_PACKET)//开始记录并判断 预期长度
                 {
                     packet[packet_length] = buffer[i];
                     if (packet_length == Gaia.OFFS_FLAGS)
@@ -305,7 +305,7 @@ namespace Zalvito.Droid
                         expected = Gaia.MAX_PAYLOAD;
                     }
                 }
-                else if (buffer[i] == 0xff)
+                else if (buffer[i] == Gaia.SOF)
                 {
                     packet[0] = buffer[i];
                     packet_length = 1;

@@ -42,11 +42,11 @@ namespace Zalvito.Droid
 			LoadApplication(new App());
 
             // This is registered after LoadApplication because MessagingCenter only reaches
-            // subscribers that already exist, so the app's pages need to be set up first. The
-            // action strings are the BluetoothAdapter broadcast constants. OnDestroy unregisters it.
+            // subscribers that already exist, so the app's pages need to be set up first.
+            // OnDestroy unregisters it.
             receiver = new BluetoothStateReceiver(this);
-            IntentFilter filter = new IntentFilter("android.bluetooth.adapter.action.CONNECTION_STATE_CHANGED");
-            filter.AddAction("android.bluetooth.adapter.action.STATE_CHANGED");
+            IntentFilter filter = new IntentFilter(Android.Bluetooth.BluetoothAdapter.ActionConnectionStateChanged);
+            filter.AddAction(Android.Bluetooth.BluetoothAdapter.ActionStateChanged);
             RegisterReceiver(receiver, filter);
         }
 
@@ -58,12 +58,12 @@ namespace Zalvito.Droid
 
         protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
         {
-            // Only request 235 is handled. A cancelled request sends nothing.
-            if (requestCode == 235)
+            // Only the Bluetooth enable request is handled. A cancelled request sends nothing.
+            if (requestCode == Bluetooth.EnableBluetoothRequest)
             {
                 if (resultCode == Result.Ok)
                 {
-                    Xamarin.Forms.MessagingCenter.Send<Activity>(this, "BluetoothEnabled");
+                    Xamarin.Forms.MessagingCenter.Send<Activity>(this, Bluetooth.EnableBluetoothSuccess);
                 }
             }
         }
@@ -103,11 +103,11 @@ namespace Zalvito.Droid
 
             public override void OnReceive(Context context, Intent intent)
             {
-                if ("android.bluetooth.adapter.action.CONNECTION_STATE_CHANGED".Equals(intent.Action))
+                if (Android.Bluetooth.BluetoothAdapter.ActionConnectionStateChanged.Equals(intent.Action))
                 {
                     // A missing extra defaults to Disconnected, so it is also reported as a
                     // disconnect.
-                    int blueconState = intent.GetIntExtra("android.bluetooth.adapter.extra.CONNECTION_STATE", (int)Android.Bluetooth.ProfileState.Disconnected);
+                    int blueconState = intent.GetIntExtra(Android.Bluetooth.BluetoothAdapter.ExtraConnectionState, (int)Android.Bluetooth.ProfileState.Disconnected);
                     System.Console.WriteLine("=====blueconState=" + blueconState);
                     switch (blueconState)
                     {
@@ -115,20 +115,20 @@ namespace Zalvito.Droid
                         case (int)Android.Bluetooth.ProfileState.Connecting:
                             break;
                         case (int)Android.Bluetooth.ProfileState.Disconnected:
-                            Xamarin.Forms.MessagingCenter.Send<Zalvito.Libs.IActivityUtil>(activity, "BluetoothDisConnected");
+                            Xamarin.Forms.MessagingCenter.Send<Zalvito.Libs.IActivityUtil>(activity, App.BluetoothDisConnected);
                             break;
                         default:
                             break;
                     }
                 }
-                else if ("android.bluetooth.adapter.action.STATE_CHANGED".Equals(intent.Action))
+                else if (Android.Bluetooth.BluetoothAdapter.ActionStateChanged.Equals(intent.Action))
                 {
-                    int blueState = intent.GetIntExtra("android.bluetooth.adapter.extra.STATE", (int)Android.Bluetooth.State.Off);
+                    int blueState = intent.GetIntExtra(Android.Bluetooth.BluetoothAdapter.ExtraState, (int)Android.Bluetooth.State.Off);
                     // The disconnect is reported on TurningOff, not Off. A missing extra defaults
                     // to Off and so sends nothing.
                     if (blueState == (int)Android.Bluetooth.State.TurningOff)
                     {
-                        Xamarin.Forms.MessagingCenter.Send<Zalvito.Libs.IActivityUtil>(activity, "BluetoothDisConnected");
+                        Xamarin.Forms.MessagingCenter.Send<Zalvito.Libs.IActivityUtil>(activity, App.BluetoothDisConnected);
                     }
                 }
             }
