@@ -65,16 +65,13 @@ namespace Zalvito
             // Both saved strings are comma-separated with one entry per freqList frequency. More
             // than five entries, or fewer gains than params, throws. Both are written and parsed
             // in the invariant culture, as the node keys are.
-            bool flag = Preferences.ContainsKey(TestResultParamsStr);
-            if (flag)
+            if (Preferences.ContainsKey(TestResultParamsStr))
             {
                 hadTestCurve = true;
                 testNodes.Clear();
                 gainList.Clear();
-                string text = Preferences.Get(TestResultParamsStr, "");
-                string text2 = Preferences.Get(TestGainsStr, "");
-                string[] array = text.Split(',', StringSplitOptions.None);
-                string[] array2 = text2.Split(',', StringSplitOptions.None);
+                string[] array = Preferences.Get(TestResultParamsStr, "").Split(',', StringSplitOptions.None);
+                string[] array2 = Preferences.Get(TestGainsStr, "").Split(',', StringSplitOptions.None);
                 for (int i = 0; i < array.Length; i++)
                 {
                     float volume = float.Parse(array[i], CultureInfo.InvariantCulture);

@@ -247,7 +247,7 @@ namespace Zalvito
 
 			IsInitialState = false;
 			IsNext = true;
-			if (AppResources.AppLanguage == (int)AppLanguage.zh_CN || AppResources.AppLanguage == (int)AppLanguage.zh_TW)
+			if (AppResources.AppLanguage == AppLanguage.zh_CN || AppResources.AppLanguage == AppLanguage.zh_TW)
 			{
 				IsShowZhTip = true;
 			}
@@ -310,14 +310,14 @@ namespace Zalvito
 				Device.StartTimer (TimeSpan.FromSeconds(1.5), OnTimer);
 				return false;
 			}
-			BeforeTestTip = countDownSeconds.ToString () + "";
+			BeforeTestTip = countDownSeconds.ToString ();
 			return true;
 		}
 
 		bool OnTimer()
 		{
 			//上一个是错的，curVolume增加为没加之前的  根号2倍
-			curVolume *= (float)(Math.Sqrt(2));
+			curVolume *= (float)Math.Sqrt(2);
 
 			curTestNum++;
 
@@ -450,8 +450,7 @@ namespace Zalvito
 				// Each step is counted as 1.5 per step. Example: 40 steps gives (60 - 40) / 3.33 =
 				// 6; 16 steps gives (24 - 40) / 3.33 ≈ -4.8.
 				float tempThreshold = (1.5f * TestResultsNum [i] - 40) / 3.3333333f;
-				Node tempTestNode = new Node (i+1, (int)freqList[i], tempThreshold, CurveTestResultPage.TestResultDefaultQ);
-				App.testNodes.Add (tempTestNode);
+				App.testNodes.Add (new Node (i+1, (int)freqList[i], tempThreshold, CurveTestResultPage.TestResultDefaultQ));
 	
 				// This is the band's difference from the reference curve, in the same step units.
 				// It is stored negated, so a band heard later than the reference gets a positive

@@ -216,7 +216,7 @@ namespace Zalvito
                 {
                     // The first value starts the string and the rest are added after a comma, so
                     // five gains give "g1,g2,g3,g4,g5" with no comma at either end.
-                    str = App.testNodes[i].gain.ToString(CultureInfo.InvariantCulture) ?? "";
+                    str = App.testNodes[i].gain.ToString(CultureInfo.InvariantCulture);
                 }
                 else
                 {
@@ -236,7 +236,7 @@ namespace Zalvito
             {
                 if (i == 0)
                 {
-                    str = App.gainList[i].ToString(CultureInfo.InvariantCulture) ?? "";
+                    str = App.gainList[i].ToString(CultureInfo.InvariantCulture);
                 }
                 else
                 {
@@ -580,7 +580,7 @@ namespace Zalvito
                 var baseline = height - (fontMetrics.Top / 2 + fontMetrics.Bottom / 2); //求出文字垂直中心偏移量 go
                 SKPoint textPoint = new SKPoint(DensityUtils.dp2px(8), baseline);
                 paint.Color = SKColor.Parse("#8F8C93");
-                canvas.DrawText((80 - i * 20).ToString() ?? "", textPoint, paint);
+                canvas.DrawText((80 - i * 20).ToString(), textPoint, paint);
                 paint.Color = SKColor.Parse("#363435");
                 canvas.DrawLine(gap, height, canvasWidth - gap, height, paint);
             }

@@ -363,7 +363,7 @@ namespace Zalvito
                 SKPoint position = new SKPoint(DensityUtils.dp2px(8), yHeight);
                 paint.Color = SKColor.Parse("#8F8C93");
                 // Grid labels run from 12 down to -12 dB in 6 dB steps, one per horizontal line.
-                canvas.DrawText((12 - i * 6).ToString() + "", position, paint);
+                canvas.DrawText((12 - i * 6).ToString(), position, paint);
                 paint.Color = SKColor.Parse("#363435");
                 canvas.DrawLine(gap, curY, canvasWidth - gap, curY, paint);
             }
@@ -489,8 +489,7 @@ namespace Zalvito
                 float newY = InRangeOf(canvasHight / 2 - (lastPressBallTopY - (curY - lastPressY)), gap, canvasHight - gap);
                 curFocusBall.topY = canvasHight / 2 - newY;
 
-                float newTranslationX = InRangeOf(lastPressBallTopX + (curX - lastPressX), gap, canvasWidth - gap);
-                curFocusBall.translationX = newTranslationX;
+                curFocusBall.translationX = InRangeOf(lastPressBallTopX + (curX - lastPressX), gap, canvasWidth - gap);
 
                 lastPressY = curY;
                 lastPressBallTopY = curFocusBall.topY;
@@ -517,7 +516,7 @@ namespace Zalvito
 
             // Inverse of the gain scale in InitBall, read from centerY so the reported gain
             // matches the drawn point.
-            node.gain = (float)(canvasHight / 2 - curFocusBall.centerY) / (canvasHight / 2f - gap) * 12;
+            node.gain = (canvasHight / 2 - curFocusBall.centerY) / (canvasHight / 2f - gap) * 12;
 
             ShowValueText(node);
         }

@@ -84,7 +84,7 @@ namespace Zalvito
                 // Compares references only, so assigning an equal but distinct Level still
                 // refreshes all four fields. A null value passes this check and then throws on the
                 // next lines.
-                if ((object)curLevel != (object)value)
+                if (curLevel != value)
                 {
                     curLevel = value;
                     // These setters raise their own notifications, so the bound labels and image

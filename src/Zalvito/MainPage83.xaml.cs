@@ -511,14 +511,12 @@ namespace Zalvito
 
         void OnClickUpdate(object sender, EventArgs e)
         {
-            var page = new UpdatePage83();
-            Navigation.PushModalAsync(page);
+            Navigation.PushModalAsync(new UpdatePage83());
         }
 
         void OnClickSelectLanguage(object sender, EventArgs e)
         {
-            var page = new SelectLanguagePage();
-            Navigation.PushModalAsync(page);
+            Navigation.PushModalAsync(new SelectLanguagePage());
         }
 
         /// <summary>

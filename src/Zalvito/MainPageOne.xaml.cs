@@ -218,7 +218,6 @@ namespace Zalvito
         private void AdjustEarImageHeight()
         {
             var displayInfo = DeviceDisplay.ScreenMetrics;
-            var height = displayInfo.Height;
             // This is the screen height in device-independent units, the unit HeightRequest uses.
             var dpi = displayInfo.Height / displayInfo.Density;
             var currentLeftHeight = dpi - 314;

@@ -225,7 +225,6 @@ namespace Zalvito
 				using SKPath path = new SKPath();
 				path.MoveTo(canvasWidthHalf, canvasHightHalf);// 画到画布的中间
 				// 获取一部分区域，一个大圆
-				SKPoint startPoint1 = new SKPoint(canvasWidthHalf, canvasHightHalf);
 				SKRect skRectBigCircle = new SKRect(canvasWidthHalf - bigCircleRadius,
 					canvasHightHalf - bigCircleRadius,
 					canvasWidthHalf + bigCircleRadius,
@@ -237,7 +236,6 @@ namespace Zalvito
 
 				using SKPath skPathTemp = new SKPath();
 				skPathTemp.MoveTo(canvasWidthHalf, canvasHightHalf);// 画到画布的中间
-				SKPoint startPoint2 = new SKPoint(canvasWidthHalf, canvasHightHalf);
 				SKRect skRectSMallCircle = new SKRect(canvasWidthHalf - smallCircleRadius,
 						canvasHightHalf - smallCircleRadius,
 						canvasWidthHalf + smallCircleRadius,

@@ -178,13 +178,7 @@ namespace Zalvito
         void OnClickSwitchLanguage(object sender, System.EventArgs e)
         {
             // Any language but English becomes English, and English becomes Chinese.
-            int language_code = DefaultLanguage.ENGLISH;
-            if (AppResources.AppLanguage != DefaultLanguage.ENGLISH) {
-                language_code = DefaultLanguage.ENGLISH;
-            } else {
-                language_code = DefaultLanguage.CHINA;
-            }
-            AppResources.AppLanguage = language_code;
+            AppResources.AppLanguage = AppResources.AppLanguage != DefaultLanguage.ENGLISH ? DefaultLanguage.ENGLISH : DefaultLanguage.CHINA;
 
             // The message lets subscribers to LanguageChanged refresh their own text.
             MessagingCenter.Send<SettingsPage>(this, LanguageChanged);

@@ -489,7 +489,7 @@ namespace Zalvito
         private void DoUpdate()
         {
             mGaiaLink.SendCommand(Gaia.VENDOR_CSR, Gaia.COMMAND_REGISTER_NOTIFICATION, new byte[] { (byte)Gaia.EventId.VMU_PACKET });
-            SendSyncReq();;
+            SendSyncReq();
         }
 
         private void ReceiveTransferCompleteInd()
@@ -713,7 +713,7 @@ namespace Zalvito
 
         private void SendSyncReq()
         {
-            byte[] data = { OpCodes.UPDATE_SYNC_REQ, 0x00, 0x04, (byte)0x9C, 0x5E, (byte)0xA0, 0x7A };
+            byte[] data = { OpCodes.UPDATE_SYNC_REQ, 0x00, 0x04, 0x9C, 0x5E, 0xA0, 0x7A };
             mGaiaLink.SendCommand(Gaia.VENDOR_CSR, Gaia.COMMAND_VM_UPGRADE_CONTROL, data);
 
             System.Console.WriteLine("send UPDATE_SYNC_REQ: " + Utils.GetStringFromBytes(data));
@@ -735,11 +735,8 @@ namespace Zalvito
                 
                 if (file == null)
                 {
-					string path;
-					path = "Zalvito.Droid.";
-
 					Assembly assembly = typeof(UpdatePage83).GetTypeInfo().Assembly;
-					Stream stream = assembly.GetManifestResourceStream(path + "qcc3008_upg_AW_83_V50.bin");
+					Stream stream = assembly.GetManifestResourceStream("Zalvito.Droid.qcc3008_upg_AW_83_V50.bin");
 
                     Console.WriteLine("===stream=" + stream.Length);
                     byte[] array = new byte[stream.Length];

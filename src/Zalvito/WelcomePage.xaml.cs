@@ -56,8 +56,7 @@ namespace Zalvito
 
 		async void LoadBitmap()
 		{
-			var bitmap = await ImageUtils.BitmapFromNativeFile("welcome_logo.png");
-			logo = bitmap;
+			logo = await ImageUtils.BitmapFromNativeFile("welcome_logo.png");
 
 		}
 
@@ -168,7 +167,6 @@ namespace Zalvito
 			{
 				using var path = new SKPath();
 				path.MoveTo(width, height);
-				var point = new SKPoint(width, height);
 				var rect = new SKRect(width - radius, height - radius, width + radius, height + radius);
 				path.ArcTo(rect, 180, angele, false);
 

@@ -51,7 +51,7 @@ namespace Zalvito.Data
             // 01 0E 01 6C 00 13 00 00
             byte[] payload = new byte[]
             {
-                0x01, (byte)((byte)mode + (byte)node), 0x00, 0x00, 0x00, 0x00, 0x00, 0x00
+                0x01, (byte)(mode + node), 0x00, 0x00, 0x00, 0x00, 0x00, 0x00
             };
 
             // Frequency, gain and Q are each 16-bit big-endian; gain is in tenths of a dB and Q is
@@ -67,7 +67,7 @@ namespace Zalvito.Data
             // 02 01 00 00 00 00 00 00
             byte[] payload = new byte[]
             {
-                0x02, (byte)((byte)mode + (byte)node), 0x00, 0x00, 0x00, 0x00, 0x00, 0x00
+                0x02, (byte)(mode + node), 0x00, 0x00, 0x00, 0x00, 0x00, 0x00
             };
             return PackPayload(payload);
         }
@@ -414,7 +414,7 @@ namespace Zalvito.Data
                 return 0;
             }
             //小于就计算强度返回出去
-            return (float)(1 - (float)env / 4);
+            return 1 - (float)env / 4;
         }
 
         //把amp的值转换为设备设置的闭中编号的值8个模式--2设置静音
@@ -427,7 +427,7 @@ namespace Zalvito.Data
         private static float AmpFromDevice(int amp)
         {
             //编号转声比的值
-            return (float)(1 - (float)amp / 7);
+            return 1 - (float)amp / 7;
         }
 
         public async System.Threading.Tasks.Task WriteStatus()
@@ -552,7 +552,8 @@ namespace Zalvito.Data
                         device.AncValue = AncFromDeviceEnvMode(statusData.ancMode);
 
                         System.Console.WriteLine("updated status: EnvMode={0}, AncValue={1:F2}, AmpValue={2:F2}",
-                            device.CurAncMode, device.AncValue, device.AmpValue);ReceivedStatusData?.Invoke(this, EventArgs.Empty);
+                            device.CurAncMode, device.AncValue, device.AmpValue);
+                        ReceivedStatusData?.Invoke(this, EventArgs.Empty);
                     }
                     break;
                 case Command.WriteStatus:

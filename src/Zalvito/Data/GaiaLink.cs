@@ -20,8 +20,7 @@ namespace Zalvito.Data
         /// </summary>
         public void SendCommand(int vendorId, int commandId, byte[] payload, int payloadLength)
         {
-            byte[] data = new byte[0];
-            data = Gaia.Frame(vendorId, commandId, payload, payloadLength);
+            byte[] data = Gaia.Frame(vendorId, commandId, payload, payloadLength);
             if (data == null)
             {
                 Console.WriteLine("sendCommand error:sending failed");
@@ -43,8 +42,7 @@ namespace Zalvito.Data
 
         public void SendCommand(int vendorId, int commandId)
         {
-            byte[] data = new byte[0];
-            data = Gaia.Frame(vendorId, commandId);
+            byte[] data = Gaia.Frame(vendorId, commandId);
             if (data == null)
             {
                 Console.WriteLine("sendCommand error:sending failed");
@@ -52,8 +50,7 @@ namespace Zalvito.Data
             }
             else
             {
-                string line;
-                line = "\u2192 " + Gaia.Hexw(vendorId) + " " + Gaia.Hexw(commandId);
+                string line = "\u2192 " + Gaia.Hexw(vendorId) + " " + Gaia.Hexw(commandId);
                 Console.WriteLine("sendCommand:" + line);
                 MessagingCenter.Send(this, line);
                 SendCommandData(data, commandId);

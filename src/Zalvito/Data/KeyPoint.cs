@@ -28,8 +28,7 @@ namespace Zalvito.Data
         /// </summary>
         public KeyPoint Plus(float factor, KeyPoint ePointF)
         {
-            var instance = new KeyPoint(x + factor * ePointF.x, y + factor * ePointF.y);
-            return instance;
+            return new KeyPoint(x + factor * ePointF.x, y + factor * ePointF.y);
         }
 
         public KeyPoint Plus(KeyPoint ePointF)

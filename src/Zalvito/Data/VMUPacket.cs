@@ -41,7 +41,7 @@ namespace Zalvito.Data
         {
             if (data.Length >= OFFSET_DATA)
             {
-                int opCode = (int)data[0];
+                int opCode = data[0];
                 int length = ((data[OFFSET_LENGTH] & 0xFF) << 8) | ((data[OFFSET_LENGTH + 1] & 0xFF));
                 // The declared length is larger than the bytes present after the header.
                 if (length > data.Length - OFFSET_DATA)

@@ -10,7 +10,6 @@ namespace Zalvito.Droid
 {
     public class AudioPlayerService : IAudioPlayerService
     {
-        public AudioPlayerService context;
         public Action OnFinishedPlaying { get; set; }
         public Action PlayingChange { get; set; }
         MediaPlayer _mediaPlayer;
@@ -22,9 +21,8 @@ namespace Zalvito.Droid
         /// </summary>
         public AudioPlayerService()
         {
-            context = this;
             audioManager = (AudioManager)Forms.Context.GetSystemService(global::Android.Content.Context.AudioService);
-            myAudioFocusChangeListener = new MyAudioFocusChangeListener(context);
+            myAudioFocusChangeListener = new MyAudioFocusChangeListener(this);
 
         }
 
@@ -121,7 +119,7 @@ namespace Zalvito.Droid
         {
             if (_mediaPlayer != null)
             {
-                _mediaPlayer?.Stop();
+                _mediaPlayer.Stop();
                 _mediaPlayer.Release();
                 // After this, Play() does nothing until a new file is played.
                 _mediaPlayer = null;

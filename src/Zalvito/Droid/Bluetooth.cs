@@ -234,8 +234,7 @@ namespace Zalvito.Droid
                             // their own copy.
                             byte[] data = new byte[bytes];
                             System.Array.Copy(buffer, data, bytes);
-                            var handler = DeviceDataReceived;
-                            handler?.Invoke(this, new BluetoothDeviceDataEventArgs(CurDevice.Address, data));
+                            DeviceDataReceived?.Invoke(this, new BluetoothDeviceDataEventArgs(CurDevice.Address, data));
                         }
                     }
                     else
@@ -296,8 +295,7 @@ namespace Zalvito.Droid
                         System.Array.Copy(packet, 0, data, 0, packet_length);
                         lastPacketIndex += packet_length;
                         System.Console.WriteLine("lastPacketIndex " + lastPacketIndex.ToString());
-                        var handler = DeviceDataReceived;
-                        handler?.Invoke(this, new BluetoothDeviceDataEventArgs(CurDevice.Address, data));
+                        DeviceDataReceived?.Invoke(this, new BluetoothDeviceDataEventArgs(CurDevice.Address, data));
 
                         // Back to waiting for the next 0xff start byte with the default expected
                         // length.
@@ -343,8 +341,7 @@ namespace Zalvito.Droid
                         WriteLineWithTime("bluetooth recv data: length=" + bytes.ToString() + ", content=" + ToHexString(buffer, 0, bytes, " "));
                         byte[] data = new byte[bytes];
                         System.Array.Copy(buffer, data, bytes);
-                        var handler = DeviceDataReceived;
-                        handler?.Invoke(this, new BluetoothDeviceDataEventArgs(CurDevice.Address, data));
+                        DeviceDataReceived?.Invoke(this, new BluetoothDeviceDataEventArgs(CurDevice.Address, data));
                     }
                     else
                     {
@@ -484,8 +481,7 @@ namespace Zalvito.Droid
             {
                 return;
             }
-            ThreadStart threadConnectBTdevice = new ThreadStart(connect);
-            new Thread(threadConnectBTdevice).Start();
+            new Thread(connect).Start();
         }
 
         /// <summary>
@@ -532,8 +528,7 @@ namespace Zalvito.Droid
             {
                 if (receiveThread == null || receiveThread.ThreadState != ThreadState.Running)
                 {
-                    ThreadStart threadBeginBTReceive = new ThreadStart(receive);
-                    receiveThread = new Thread(threadBeginBTReceive);
+                    receiveThread = new Thread(receive);
                     receiveThread.Start();
                 }
                 else

@@ -13,7 +13,7 @@ namespace Zalvito.Droid
             // back the focus taken that way.
             if (isActive)
             {
-                AudioFocusRequest focusResult = manager.RequestAudioFocus(null, Stream.Music, AudioFocus.Gain);
+                manager.RequestAudioFocus(null, Stream.Music, AudioFocus.Gain);
             }
             else
             {

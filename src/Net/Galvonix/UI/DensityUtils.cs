@@ -53,14 +53,14 @@ namespace Net.Galvonix.UI
             // density is positive.
             if (density <= 0)
                 throw new Exception("DensityUtils scaledDensity no inited");
-            return (float)(spValue * scaledDensity + 0.5f);
+            return spValue * scaledDensity + 0.5f;
         }
 
         public static float px2sp(float pxValue)
         {
             if (density <= 0)
                 throw new Exception("DensityUtils scaledDensity no inited");
-            return (float)(pxValue / scaledDensity + 0.5f);
+            return pxValue / scaledDensity + 0.5f;
         }
     }
 }
