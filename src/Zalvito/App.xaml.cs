@@ -70,16 +70,16 @@ namespace Zalvito
                 hadTestCurve = true;
                 testNodes.Clear();
                 gainList.Clear();
-                string[] array = Preferences.Get(TestResultParamsStr, "").Split(',', StringSplitOptions.None);
-                string[] array2 = Preferences.Get(TestGainsStr, "").Split(',', StringSplitOptions.None);
-                for (int i = 0; i < array.Length; i++)
+                string[] volumes = Preferences.Get(TestResultParamsStr, "").Split(',', StringSplitOptions.None);
+                string[] gains = Preferences.Get(TestGainsStr, "").Split(',', StringSplitOptions.None);
+                for (int i = 0; i < volumes.Length; i++)
                 {
-                    float volume = float.Parse(array[i], CultureInfo.InvariantCulture);
-                    float item = float.Parse(array2[i], CultureInfo.InvariantCulture);
+                    float volume = float.Parse(volumes[i], CultureInfo.InvariantCulture);
+                    float gain = float.Parse(gains[i], CultureInfo.InvariantCulture);
                     // Node ids start at 1, and frequencies are truncated to int, so 31.5 becomes
                     // 31.
                     testNodes.Add(new Node(i + 1, (int)App.freqList[i], volume, 0.8f));
-                    gainList.Add(item);
+                    gainList.Add(gain);
                 }
             }
             // One shared instance that the platform project must register. If it is not

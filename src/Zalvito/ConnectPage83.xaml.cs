@@ -291,8 +291,8 @@ namespace Zalvito
 		async void OnPermissionRejected (object sender, int e)
 		{
 			if (e == (int)CrossPermission.Location) {
-				var r = await DisplayAlert (AppResources.BtNotEnable, AppResources.NeedPermissionTip, AppResources.Settings, AppResources.Cancel);
-				if (r) {
+				var ok = await DisplayAlert (AppResources.BtNotEnable, AppResources.NeedPermissionTip, AppResources.Settings, AppResources.Cancel);
+				if (ok) {
 					PermissionManager.ShowSettings ();
 				}
 			}

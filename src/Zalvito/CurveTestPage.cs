@@ -449,23 +449,23 @@ namespace Zalvito
 			{
 				// Each step is counted as 1.5 per step. Example: 40 steps gives (60 - 40) / 3.33 =
 				// 6; 16 steps gives (24 - 40) / 3.33 ≈ -4.8.
-				float tempThreshold = (1.5f * TestResultsNum [i] - 40) / 3.3333333f;
-				App.testNodes.Add (new Node (i+1, (int)freqList[i], tempThreshold, CurveTestResultPage.TestResultDefaultQ));
+				float threshold = (1.5f * TestResultsNum [i] - 40) / 3.3333333f;
+				App.testNodes.Add (new Node (i+1, (int)freqList[i], threshold, CurveTestResultPage.TestResultDefaultQ));
 	
 				// This is the band's difference from the reference curve, in the same step units.
 				// It is stored negated, so a band heard later than the reference gets a positive
 				// gain.
-				float tempGain1 = App.goldenCurveResultsNum[i] - 1.5f*TestResultsNum[i];
-				App.gainList.Add (-tempGain1);
+				float gainDifference = App.goldenCurveResultsNum[i] - 1.5f*TestResultsNum[i];
+				App.gainList.Add (-gainDifference);
 
 				// The signed difference with the smallest magnitude is added to every band. This
 				// moves the band closest to the reference to zero before the clamp to ±12.
 				if (i == 0) {            // 增益
-					minABS = Math.Abs (tempGain1);
-					minSigned = tempGain1;
-				} else if (Math.Abs (tempGain1) < minABS) {
-					minABS = Math.Abs (tempGain1);
-					minSigned = tempGain1;
+					minABS = Math.Abs (gainDifference);
+					minSigned = gainDifference;
+				} else if (Math.Abs (gainDifference) < minABS) {
+					minABS = Math.Abs (gainDifference);
+					minSigned = gainDifference;
 				}
 			}
 			for (int i = 0; i < 5; i++) 

@@ -546,9 +546,9 @@ namespace Zalvito
             return (float)Math.Sqrt(Math.Pow(x1 - x2, 2) + Math.Pow(y1 - y2, 2));
         }
 
-        private float ConvertToPixel(float fl)
+        private float ConvertToPixel(float units)
         {
-            return (float)(canvasView.CanvasSize.Width * fl / canvasView.Width);
+            return (float)(canvasView.CanvasSize.Width * units / canvasView.Width);
         }
 
         private void OnClickBack(object sender, EventArgs e)

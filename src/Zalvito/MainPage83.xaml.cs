@@ -520,12 +520,12 @@ namespace Zalvito
         }
 
         /// <summary>
-        /// b is true only when the user picks the OK choice. App.isReset is set only while a
+        /// confirmed is true only when the user picks the OK choice. App.isReset is set only while a
         /// device is connected.
         /// </summary>
-        void ResetHandleAction(bool b)
+        void ResetHandleAction(bool confirmed)
         {
-            if (b)
+            if (confirmed)
             {
                 if (App.bluetooth.IsDeviceConnected())
                 {

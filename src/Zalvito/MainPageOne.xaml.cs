@@ -219,8 +219,8 @@ namespace Zalvito
         {
             var displayInfo = DeviceDisplay.ScreenMetrics;
             // This is the screen height in device-independent units, the unit HeightRequest uses.
-            var dpi = displayInfo.Height / displayInfo.Density;
-            var currentLeftHeight = dpi - 314;
+            var screenHeight = displayInfo.Height / displayInfo.Density;
+            var currentLeftHeight = screenHeight - 314;
             if (currentLeftHeight < 288)
             {
                 image.HeightRequest = currentLeftHeight;

@@ -69,7 +69,7 @@ namespace Zalvito
 		bool eqBitmapsLoaded;// 是否已经解析完Eqbitmap
 		List<SKRegion> sKRegions = new List<SKRegion>();
 		SKPoint regionsCentre;// centre the regions were built for
-		List<SKRect> sKSKRects = new List<SKRect>();
+		List<SKRect> bitmapRects = new List<SKRect>();
 		int selectedPosition = 1;
 		int lastSelectedPosition = 1;
 		float bigCircleRadius, smallCircleRadius;
@@ -150,10 +150,8 @@ namespace Zalvito
 								- DensityUtils.dp2px(18);
 			smallCircleRadius = bigCircleRadius / 3;
 
-			// This holds the vertical centre (height / 2), despite its name. The next variable
-			// holds the horizontal centre.
-			float paintWidthHalf = height / 2f;// 画布长度的一半
-			float paintHighHalf = width / 2f;// 画布宽度的一半
+			float canvasHightHalf = height / 2f;// 画布长度的一半
+			float canvasWidthHalf = width / 2f;// 画布宽度的一半
 
 			// 创建画笔
 			using SKPaint paint = new SKPaint
@@ -167,11 +165,11 @@ namespace Zalvito
 
 			// The order matters. Later layers paint over earlier ones, so the selected sector
 			// covers the dark ring and the icons and text sit on top of it.
-			DrawCircle(canvas, paintHighHalf, paintWidthHalf, paint);// 画Circle
-			DrawLines(canvas, paintHighHalf, paintWidthHalf, paint);// 画线
-			GetSKRegions(canvas, paintHighHalf, paintWidthHalf);// 获取areaOne
-			DrawSelectedRegion(canvas, paintHighHalf, paintWidthHalf, paint);// 画选中的
-			DrawBitmapAndText(canvas, paintHighHalf, paintWidthHalf, paint);// 画一些文字还有部分图片
+			DrawCircle(canvas, canvasWidthHalf, canvasHightHalf, paint);// 画Circle
+			DrawLines(canvas, canvasWidthHalf, canvasHightHalf, paint);// 画线
+			GetSKRegions(canvas, canvasWidthHalf, canvasHightHalf);// 获取areaOne
+			DrawSelectedRegion(canvas, canvasWidthHalf, canvasHightHalf, paint);// 画选中的
+			DrawBitmapAndText(canvas, canvasWidthHalf, canvasHightHalf, paint);// 画一些文字还有部分图片
 		}
 
 		/**
@@ -313,7 +311,7 @@ namespace Zalvito
                 SKRect SKRectBitmap = new SKRect(left, topNew, right, bottom);
                 canvas.DrawBitmap(i == selectedPosition ? eqMode.resourceBitmapsWhite : eqMode.resourceBitmapsGray, SKRectBitmap, paint);
 
-                sKSKRects.Add(new SKRectI((int)SKRectBitmap.Left, (int)SKRectBitmap.Top, (int)SKRectBitmap.Bottom, (int)SKRectBitmap.Right));
+                bitmapRects.Add(new SKRectI((int)SKRectBitmap.Left, (int)SKRectBitmap.Top, (int)SKRectBitmap.Bottom, (int)SKRectBitmap.Right));
                 //画文字....
                 SKPoint TextPosition = new SKPoint(centerX, bottom + DensityUtils.dp2px(16));
                 paint.Color = i == selectedPosition ? SKColor.Parse("#FFFFFF") : SKColor.Parse("#9A9A9A");
@@ -407,19 +405,15 @@ namespace Zalvito
 			IsShowEQBtn = selectedPosition == MyDevice.CUSTOM_INDEX;
 		}
 		/// <summary>
-		/// Converts to pixel.
+		/// Converts view units to canvas pixels.
 		/// </summary>
-		/// <returns>The to pixel.</returns>
-		/// <param name="fl">Fl.</param>
-		float ConvertToPixel(float fl)
+		float ConvertToPixel(float units)
         {
-			return (float)(canvasView.CanvasSize.Width * fl / canvasView.Width);
+			return (float)(canvasView.CanvasSize.Width * units / canvasView.Width);
 		}
 		/// <summary>
-		/// Raises the click personsail yqevent.
+		/// Sends ClickPersionalEQ, which opens the custom curve page.
 		/// </summary>
-		/// <param name="sender">Sender.</param>
-		/// <param name="e">E.</param>
 		void OnClickPersionalEQ(object sender, EventArgs e)
         {
 			// Listeners subscribe with this key to open the personal EQ settings.

@@ -68,13 +68,13 @@ namespace Zalvito
             // OnSelectLanguage stores IndexOf. So the order sets the mapping (English 0,
             // Traditional Chinese 3, etc.), and the placeholder at index 1 keeps later codes
             // aligned.
-            listBtn.Add(btn2);
+            listBtn.Add(englishButton);
             listBtn.Add(new Button());
-            listBtn.Add(btn3);
-            listBtn.Add(btn1);
-            listBtn.Add(btn4);
-            listBtn.Add(btn5);
-            listBtn.Add(btn6);
+            listBtn.Add(japaneseButton);
+            listBtn.Add(traditionalChineseButton);
+            listBtn.Add(germanButton);
+            listBtn.Add(frenchButton);
+            listBtn.Add(spanishButton);
             // 初始化选择语言按钮
             listBtn[AppResources.AppLanguage].BackgroundColor = Color.FromRgb(30, 34, 169);
             selectedLanguang = AppResources.AppLanguage;
@@ -106,11 +106,11 @@ namespace Zalvito
                 btn.BackgroundColor = Color.Gray;
             }
 
-            var label = sender as Button;
-            label.BackgroundColor = Color.FromRgb(30, 34, 169);
+            var button = sender as Button;
+            button.BackgroundColor = Color.FromRgb(30, 34, 169);
             // IndexOf gives the list position, which becomes the language code applied on confirm;
             // the placeholder at 1 never fires a click, so 1 is never chosen here.
-            selectedLanguang = listBtn.IndexOf(label);
+            selectedLanguang = listBtn.IndexOf(button);
 
         }
 

@@ -69,16 +69,16 @@ namespace Zalvito
         {
             // Each feature keeps exactly one of its on/off images visible. UpdateSettings and
             // OnClickSwitch must keep each pair opposite.
-            SettingsData d = App.device.Settings;
+            SettingsData settings = App.device.Settings;
 
-            SmartSwitchOn.IsVisible = d.lightSensor;
-            SmartSwitchOff.IsVisible = !d.lightSensor;
+            SmartSwitchOn.IsVisible = settings.lightSensor;
+            SmartSwitchOff.IsVisible = !settings.lightSensor;
 
-            QuickCommunicationOn.IsVisible = d.touch;
-            QuickCommunicationOff.IsVisible = !d.touch;
+            QuickCommunicationOn.IsVisible = settings.touch;
+            QuickCommunicationOff.IsVisible = !settings.touch;
 
-            FlightModeOn.IsVisible = d.alwaysOn;
-            FlightModeOff.IsVisible = !d.alwaysOn;
+            FlightModeOn.IsVisible = settings.alwaysOn;
+            FlightModeOff.IsVisible = !settings.alwaysOn;
         }
 
         void OnClickBack(object sender, System.EventArgs e)
@@ -104,46 +104,46 @@ namespace Zalvito
         {
             var image = sender as Image;
 
-            SettingsData d = App.device.Settings;
+            SettingsData settings = App.device.Settings;
             if (image == SmartSwitchOff)
             {
-                d.lightSensor = true;
+                settings.lightSensor = true;
                 SmartSwitchOn.IsVisible = true;
                 SmartSwitchOff.IsVisible = false;
             }
             else if (image == SmartSwitchOn)
             {
-                d.lightSensor = false;
+                settings.lightSensor = false;
                 SmartSwitchOn.IsVisible = false;
                 SmartSwitchOff.IsVisible = true;
             }
             else if (image == QuickCommunicationOn)
             {
-                d.touch = false;
+                settings.touch = false;
                 QuickCommunicationOn.IsVisible = false;
                 QuickCommunicationOff.IsVisible = true;
             }
             else if (image == QuickCommunicationOff)
             {
-                d.touch = true;
+                settings.touch = true;
                 QuickCommunicationOff.IsVisible = false;
                 QuickCommunicationOn.IsVisible = true;
             }
             else if (image == FlightModeOff)
             {
-                d.alwaysOn = true;
+                settings.alwaysOn = true;
                 FlightModeOn.IsVisible = true;
                 FlightModeOff.IsVisible = false;
             }
             else if (image == FlightModeOn)
             {
-                d.alwaysOn = false;
+                settings.alwaysOn = false;
                 FlightModeOn.IsVisible = false;
                 FlightModeOff.IsVisible = true;
             }
 
             // The edited settings go back onto App.device before the write is requested.
-            App.device.Settings = d;
+            App.device.Settings = settings;
             // The write is not awaited. The switch already shows its new state whatever the
             // result.
             App.deviceController.WriteSettings();
@@ -161,11 +161,11 @@ namespace Zalvito
         }
 
         /// <summary>
-        /// b is true only when the user picks the OK choice. isReset is set only while connected,
+        /// confirmed is true only when the user picks the OK choice. isReset is set only while connected,
         /// but FactoryReset is called either way.
         /// </summary>
-        void ResetHandleAction(bool b){
-            if (b)
+        void ResetHandleAction(bool confirmed){
+            if (confirmed)
             {
                 if (App.bluetooth.IsDeviceConnected())
                 {

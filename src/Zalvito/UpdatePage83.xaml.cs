@@ -461,7 +461,7 @@ namespace Zalvito
         /// <summary>
         /// The disconnect ends the session once the user accepts the success message.
         /// </summary>
-        private void UpdateCompleteAction(bool b)
+        private void UpdateCompleteAction(bool confirmed)
         {
             App.bluetooth.DisconnectDevice();
         }
@@ -511,9 +511,9 @@ namespace Zalvito
         /// Either answer is sent to the device; on "no" the next successful control ack disconnects
         /// the upgrade.
         /// </summary>
-        private void TransferCompleteAction(bool b)
+        private void TransferCompleteAction(bool confirmed)
         {
-            if (b)
+            if (confirmed)
             {
                 UserDialogs.Instance.ShowLoading("Updating");
                 SendTransferCompleteReq(true);
@@ -549,9 +549,9 @@ namespace Zalvito
 
         }
 
-        private void AskForCommitCFMAction(bool b)
+        private void AskForCommitCFMAction(bool confirmed)
         {
-            if (b)
+            if (confirmed)
             {
                 UserDialogs.Instance.ShowLoading("Updating");
                 SendCommitCFM(true);
@@ -657,9 +657,9 @@ namespace Zalvito
             UserDialogs.Instance.Confirm(alert);
         }
 
-        void BatteryLowAction(bool b)
+        void BatteryLowAction(bool confirmed)
         { 
-            if (b)
+            if (confirmed)
             {
                 SendSyncReq();
             }

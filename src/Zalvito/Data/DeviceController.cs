@@ -606,8 +606,8 @@ namespace Zalvito.Data
             {
                 // Sends mode 0 when the current selection is not custom, before the comparison
                 // below.
-                byte[] sendData2 = CommandSerializer.SelectMode(0);
-                SendData(sendData2);
+                byte[] sendData = CommandSerializer.SelectMode(0);
+                SendData(sendData);
             }
 
             Console.WriteLine("====read=device.CurEqIndex=" + device.CurEqIndex);

@@ -26,27 +26,27 @@ namespace Zalvito.Data
         /// Returns a new point at this + factor * other; points are immutable, so every operation
         /// allocates a new one.
         /// </summary>
-        public KeyPoint Plus(float factor, KeyPoint ePointF)
+        public KeyPoint Plus(float factor, KeyPoint other)
         {
-            return new KeyPoint(x + factor * ePointF.x, y + factor * ePointF.y);
+            return new KeyPoint(x + factor * other.x, y + factor * other.y);
         }
 
-        public KeyPoint Plus(KeyPoint ePointF)
+        public KeyPoint Plus(KeyPoint other)
         {
-            return Plus(1, ePointF);
+            return Plus(1, other);
         }
 
         /// <summary>
         /// Returns a new point at this - factor * other.
         /// </summary>
-        public KeyPoint Minus(float factor, KeyPoint ePointF)
+        public KeyPoint Minus(float factor, KeyPoint other)
         {
-            return new KeyPoint(x - factor * ePointF.x, y - factor * ePointF.y);
+            return new KeyPoint(x - factor * other.x, y - factor * other.y);
         }
 
-        public KeyPoint Minus(KeyPoint ePointF)
+        public KeyPoint Minus(KeyPoint other)
         {
-            return Minus(1, ePointF);
+            return Minus(1, other);
         }
 
         public KeyPoint ScaleBy(float factor)

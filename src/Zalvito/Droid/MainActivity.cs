@@ -107,9 +107,9 @@ namespace Zalvito.Droid
                 {
                     // A missing extra defaults to Disconnected, so it is also reported as a
                     // disconnect.
-                    int blueconState = intent.GetIntExtra(Android.Bluetooth.BluetoothAdapter.ExtraConnectionState, (int)Android.Bluetooth.ProfileState.Disconnected);
-                    System.Console.WriteLine("=====blueconState=" + blueconState);
-                    switch (blueconState)
+                    int connectionState = intent.GetIntExtra(Android.Bluetooth.BluetoothAdapter.ExtraConnectionState, (int)Android.Bluetooth.ProfileState.Disconnected);
+                    System.Console.WriteLine("=====connectionState=" + connectionState);
+                    switch (connectionState)
                     {
                         case (int)Android.Bluetooth.ProfileState.Connected:
                         case (int)Android.Bluetooth.ProfileState.Connecting:
@@ -123,10 +123,10 @@ namespace Zalvito.Droid
                 }
                 else if (Android.Bluetooth.BluetoothAdapter.ActionStateChanged.Equals(intent.Action))
                 {
-                    int blueState = intent.GetIntExtra(Android.Bluetooth.BluetoothAdapter.ExtraState, (int)Android.Bluetooth.State.Off);
+                    int adapterState = intent.GetIntExtra(Android.Bluetooth.BluetoothAdapter.ExtraState, (int)Android.Bluetooth.State.Off);
                     // The disconnect is reported on TurningOff, not Off. A missing extra defaults
                     // to Off and so sends nothing.
-                    if (blueState == (int)Android.Bluetooth.State.TurningOff)
+                    if (adapterState == (int)Android.Bluetooth.State.TurningOff)
                     {
                         Xamarin.Forms.MessagingCenter.Send<Zalvito.Libs.IActivityUtil>(activity, App.BluetoothDisConnected);
                     }

@@ -38,20 +38,20 @@ namespace Net.Galvonix.UI
         {
             // The first BackgroundEffect among the element's effects is read. An element without
             // one gives null and nothing is drawn.
-            var _tr = Element.Effects.OfType<BackgroundEffect>().FirstOrDefault();
-            if (_tr == null)
+            var effect = Element.Effects.OfType<BackgroundEffect>().FirstOrDefault();
+            if (effect == null)
                 return;
 
             if (Control == null)
                 return;
 
-            var _drawableNormal = CreateDrawable(_tr.CornerRadius, _tr.StrokeWidth, _tr.StrokeColor, _tr.BgColor);
+            var _drawableNormal = CreateDrawable(effect.CornerRadius, effect.StrokeWidth, effect.StrokeColor, effect.BgColor);
             Control.SetPadding(0, 0, 0, 0);
-            if (_tr.FocusBgColor == Xamarin.Forms.Color.Default)
+            if (effect.FocusBgColor == Xamarin.Forms.Color.Default)
                 Control.SetBackground(_drawableNormal);
             else
             {
-                var _drawablePressed = CreateDrawable(_tr.CornerRadius, _tr.StrokeWidth, _tr.StrokeColor, _tr.FocusBgColor);
+                var _drawablePressed = CreateDrawable(effect.CornerRadius, effect.StrokeWidth, effect.StrokeColor, effect.FocusBgColor);
                 StateListDrawable _stateListDrawable = new StateListDrawable();
                 // StateListDrawable uses the first entry that matches, so pressed+enabled must
                 // come before enabled-only or it is never chosen. The empty set matches any state,
