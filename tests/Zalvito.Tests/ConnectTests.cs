@@ -12,7 +12,7 @@ using static Zalvito.Tests.Steps;
 namespace Zalvito.Tests
 {
     /// <summary>
-    /// Issue 4: connecting to the stand-in headset and the jobs of MainPage and SettingsPage,
+    /// Connecting to the stand-in headset and the jobs of MainPage and SettingsPage,
     /// played through the launcher as a user would.
     /// </summary>
     public class ConnectTests

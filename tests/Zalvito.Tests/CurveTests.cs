@@ -10,7 +10,7 @@ using static Zalvito.Tests.Steps;
 namespace Zalvito.Tests
 {
     /// <summary>
-    /// Issue 5: the custom EQ curve, the hearing-curve test, its Info page and its result, played
+    /// The custom EQ curve, the hearing-curve test, its Info page and its result, played
     /// through the launcher as a user would.
     /// </summary>
     public class CurveTests

@@ -9,7 +9,7 @@ using static Zalvito.Tests.Steps;
 namespace Zalvito.Tests
 {
     /// <summary>
-    /// Issue 6: the model 83 branch, connect, MainPage83 and the firmware update on UpdatePage83,
+    /// The model 83 branch, connect, MainPage83 and the firmware update on UpdatePage83,
     /// played through the launcher against the stand-in "Zalvito Space 2".
     /// </summary>
     public class Model83Tests

@@ -5,7 +5,7 @@ using static Zalvito.Tests.Steps;
 namespace Zalvito.Tests
 {
     /// <summary>
-    /// Issue 3: the first launch, the legal pages, the choice of model and leaving the app,
+    /// The first launch, the legal pages, the choice of model and leaving the app,
     /// played through the launcher as a user would.
     /// </summary>
     public class StartTests
