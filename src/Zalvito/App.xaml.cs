@@ -78,7 +78,7 @@ namespace Zalvito
                     float gain = float.Parse(gains[i], CultureInfo.InvariantCulture);
                     // Node ids start at 1, and frequencies are truncated to int, so 31.5 becomes
                     // 31.
-                    testNodes.Add(new Node(i + 1, (int)App.freqList[i], volume, 0.8f));
+                    testNodes.Add(new Node(i + 1, (int)App.freqList[i], volume, CurveTestResultPage.TestResultDefaultQ));
                     gainList.Add(gain);
                 }
             }

@@ -321,7 +321,7 @@ namespace Zalvito
                 return;
             }
             //initial customBall
-            for (int i = 1; i <= 5; i++)
+            for (int i = 1; i <= MyDevice.MAX_EQ_NODE_COUNT; i++)
             {
                 Data.Node node = listNodes[i - 1];
                 CustomBall customBall = new CustomBall

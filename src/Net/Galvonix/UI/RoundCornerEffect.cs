@@ -10,7 +10,7 @@ namespace Net.Galvonix.UI
         /// defaults to 8 dp.
         /// </summary>
         public static readonly BindableProperty ColorProperty = BindableProperty.CreateAttached("Color", typeof(Color), typeof(RoundCornerEffect), Color.Default, propertyChanged: OnColorChanged);
-        public static readonly BindableProperty RadiusProperty = BindableProperty.CreateAttached("Radius", typeof(double), typeof(RoundCornerEffect), (double)8);
+        public static readonly BindableProperty RadiusProperty = BindableProperty.CreateAttached("Radius", typeof(double), typeof(RoundCornerEffect), 8.0);
 
         public RoundCornerEffect()
         {
