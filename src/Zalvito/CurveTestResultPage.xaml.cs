@@ -343,20 +343,20 @@ namespace Zalvito
                     // width is 1.03 − q; with q = 0.8/8 = 0.1, that is about 0.93, or roughly 93
                     // px.
                     double y = Math.Exp(-Math.Pow(x, 2) / (2 * (Math.Pow((minQ + maxQ - b.q), 2))));
-                    float tmpX = i;
-                    float tmpY = canvasHight / 2 - (float)(b.topY * y);
+                    float pointOfX = i;
+                    float pointOfY = canvasHight / 2 - (float)(b.topY * y);
                     // This records the ball's on-screen center at the one pixel column that falls
                     // inside [translationX, translationX + 1).
                     if (i >= b.translationX && i < b.translationX + 1)
                     {
-                        b.centerX = tmpX;
-                        b.centerY = tmpY;
+                        b.centerX = pointOfX;
+                        b.centerY = pointOfY;
                     }
                     if (j == 0)
                     {//第一个球，形成整条线的第一段
                         // Y is stored as the height above the center line, not as a screen
                         // coordinate. DrawCurvePath converts it with canvasHight/2 − Y.
-                        listPoints.Add(new SKPoint(tmpX, (float)(b.topY * y)));
+                        listPoints.Add(new SKPoint(pointOfX, (float)(b.topY * y)));
                     }
                     else
                     {//之后的球增幅
