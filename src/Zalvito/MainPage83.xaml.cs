@@ -520,8 +520,8 @@ namespace Zalvito
         }
 
         /// <summary>
-        /// confirmed is true only when the user picks the OK choice. App.isReset is set only while a
-        /// device is connected.
+        /// confirmed is true only when the user picks the OK choice. App.isReset is set only while
+        /// a device is connected.
         /// </summary>
         void ResetHandleAction(bool confirmed)
         {

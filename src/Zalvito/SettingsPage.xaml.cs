@@ -161,8 +161,8 @@ namespace Zalvito
         }
 
         /// <summary>
-        /// confirmed is true only when the user picks the OK choice. isReset is set only while connected,
-        /// but FactoryReset is called either way.
+        /// confirmed is true only when the user picks the OK choice. isReset is set only while
+        /// connected, but FactoryReset is called either way.
         /// </summary>
         void ResetHandleAction(bool confirmed){
             if (confirmed)
