@@ -244,7 +244,7 @@ namespace Zalvito
         /// <summary>
         /// The chosen mode is stored before the busy check, so the latest tap is always recorded.
         /// While a write is in progress, a tap only updates CurAncMode and does not start a second
-        /// WriteStatus.
+        /// WriteStatus: once the pending write completes, a mode that changed meanwhile is written.
         /// </summary>
         async void SyncDeviceStatus(AncMode ancMode)
         {
@@ -260,6 +260,11 @@ namespace Zalvito
             await App.deviceController.WriteStatus();
 
             isDeviceBusy = false;
+
+            if (App.device.CurAncMode != ancMode)
+            {
+                SyncDeviceStatus(App.device.CurAncMode);
+            }
         }
     }
 }

@@ -186,7 +186,10 @@ namespace Zalvito.Tests
                 Assert.Contains("Commute: reduces engine and traffic noise", s);
                 Assert.Contains("(anc_bus_checked.png)", s);
                 Assert.Contains("(anc_bus_checked.png)", Reconnect(phone));
+                // A tap while the last tap's write is pending is written once that write is done.
+                phone.Do("tap Commute");
                 phone.Do("tap Quiet");
+                phone.Do("wait 0.3");
                 s = Reconnect(phone);
                 Assert.Contains("Quiet: the strongest noise cancellation", s);
                 Assert.Contains("(anc_quiet_checked.png)", s);
